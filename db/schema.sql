@@ -430,3 +430,4 @@ CREATE TABLE Kullanicilar (
     KullaniciAdi NVARCHAR(50) NULL,
     AdiSoyadi NVARCHAR(100) NULL
 );
+
