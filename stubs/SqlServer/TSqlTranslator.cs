@@ -476,8 +476,14 @@ sealed class TSqlSession : IDisposable
             }
             case "BEGIN":
                 pos++;
-                while (pos < t.Count && Up(pos) != "END")
+                while (true)
+                {
+                    while (IsOp(pos, ";"))
+                        pos++;
+                    if (pos >= t.Count || Up(pos) == "END")
+                        break;
                     Statement(run);
+                }
                 if (pos >= t.Count)
                     throw new TSqlException("Incorrect syntax: BEGIN without END.", 102);
                 pos++;
