@@ -20,7 +20,7 @@ namespace QuantumFastSell.Tests
     {
         private static readonly string BuildDir = Path.Combine(TestEnvironment.RepoRoot, "001_BranoRen", "bin", "Debug", "net48");
 
-        private sealed class BranoRenRun
+        internal sealed class BranoRenRun
         {
             public string AppDir;
             public string ConfigPath;
@@ -36,7 +36,7 @@ namespace QuantumFastSell.Tests
         }
 
         // Copies the build output to a temp dir and starts it with a config copy; its parent lives parentSeconds.
-        private static BranoRenRun Start(Dictionary<string, string> overrides, int parentSeconds)
+        internal static BranoRenRun Start(Dictionary<string, string> overrides, int parentSeconds)
         {
             var run = new BranoRenRun { AppDir = TestEnvironment.NewTempDir() };
             foreach (string file in Directory.GetFiles(BuildDir))
@@ -57,13 +57,13 @@ namespace QuantumFastSell.Tests
             return run;
         }
 
-        private static int Insert(string sql, params object[] nameValuePairs)
+        internal static int Insert(string sql, params object[] nameValuePairs)
         {
             return Convert.ToInt32(TestEnvironment.Sql(sql + "; SELECT CAST(SCOPE_IDENTITY() AS INT)", nameValuePairs));
         }
 
         // A company, a Prinono device (RestaurantOdemeTipleri) and a masa; returns the device csn.
-        private static string SeedDevice(Dictionary<string, string> overrides, out int masaId)
+        internal static string SeedDevice(Dictionary<string, string> overrides, out int masaId)
         {
             string code = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
             overrides["SirketNo"] = "S" + code;
@@ -73,13 +73,13 @@ namespace QuantumFastSell.Tests
             return "PR" + code;
         }
 
-        private static int SeedAdisyon(string csn, int masaId)
+        internal static int SeedAdisyon(string csn, int masaId)
         {
             return Insert("INSERT INTO RestaurantAdisyonlar (OkcSeriNo, MasaId, AcilisZaman, Kapatildi, GizliBelge) VALUES (@Csn, @MasaId, GETDATE(), 0, 0)", "@Csn", csn, "@MasaId", masaId);
         }
 
         // Price without VAT, VAT 10 %: a line of 100.00 + 10.00 VAT.
-        private static int SeedItem(int adisyonId, string name, decimal fiyat, decimal miktar)
+        internal static int SeedItem(int adisyonId, string name, decimal fiyat, decimal miktar)
         {
             int malzemeId = Insert("INSERT INTO Malzemeler (Adi, Kdv) VALUES (@Adi, 10)", "@Adi", name);
             decimal net = fiyat * miktar;
@@ -88,7 +88,7 @@ VALUES (@A, @M, @F, @Q, 10, @Kdv, @Net, @Genel, 0, 0)", "@A", adisyonId, "@M", m
         }
 
         // The order the API stand-in holds for csn + no, as XML (JSON read by the framework's JSON reader), or null.
-        private static XElement ApiOrder(string csn, int no)
+        internal static XElement ApiOrder(string csn, int no)
         {
             using (var client = new HttpClient())
             {
@@ -101,23 +101,23 @@ VALUES (@A, @M, @F, @Q, 10, @Kdv, @Net, @Genel, 0, 0)", "@A", adisyonId, "@M", m
             }
         }
 
-        private static XElement Json(byte[] json)
+        internal static XElement Json(byte[] json)
         {
             using (var reader = JsonReaderWriterFactory.CreateJsonReader(json, XmlDictionaryReaderQuotas.Max))
                 return XElement.Load(reader);
         }
 
-        private static decimal Dec(XElement element)
+        internal static decimal Dec(XElement element)
         {
             return decimal.Parse(element.Value, System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        private static string StateStatus(int adisyonId)
+        internal static string StateStatus(int adisyonId)
         {
             return Convert.ToString(TestEnvironment.Sql("SELECT LastStatus FROM BranoRenState WHERE AdisyonId=@A", "@A", adisyonId));
         }
 
-        private static void StopAndWait(BranoRenRun run)
+        internal static void StopAndWait(BranoRenRun run)
         {
             if (!run.Process.WaitForExit(30000))
                 run.Process.Kill();
