@@ -117,6 +117,12 @@ VALUES (@A, @M, @F, @Q, 10, @Kdv, @Net, @Genel, 0, 0)", "@A", adisyonId, "@M", m
             return Convert.ToString(TestEnvironment.Sql("SELECT LastStatus FROM BranoRenState WHERE AdisyonId=@A", "@A", adisyonId));
         }
 
+        // Closes a never-pushed adisyon so that later runs leave it alone.
+        private static void Close(int adisyonId)
+        {
+            TestEnvironment.Sql("UPDATE RestaurantAdisyonlar SET Kapatildi=1, KapanisZaman=GETDATE() WHERE Id=@A", "@A", adisyonId);
+        }
+
         internal static void StopAndWait(BranoRenRun run)
         {
             if (!run.Process.WaitForExit(30000))
@@ -143,6 +149,7 @@ VALUES (@A, @M, @F, @Q, 10, @Kdv, @Net, @Genel, 0, 0)", "@A", adisyonId, "@M", m
             Assert.Contains("Parent process ended. BranoRen exiting.", run.Trace);
             Assert.DoesNotContain("Sync cycle", run.Trace);
             Assert.Null(ApiOrder(csn, adisyonId));
+            Close(adisyonId);
         }
 
         [Fact]
@@ -214,6 +221,7 @@ VALUES (@A, @M, @F, @Q, 10, @Kdv, @Net, @Genel, 0, 0)", "@A", adisyonId, "@M", m
 
             BranoRenRun run = Start(overrides, 3);
             StopAndWait(run);
+            Close(adisyonId);
 
             object count = TestEnvironment.Sql("SELECT COUNT(*) FROM BranoRenEvents WHERE AdisyonId=0 AND EventType IN ('HOOK_ERROR','HOOK_WARN') AND MessageText LIKE @Url",
                 "@Url", "%" + closedUrl + "%");
