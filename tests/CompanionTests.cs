@@ -92,7 +92,7 @@ namespace QuantumFastSell.Tests
                 Assert.True(TestEnvironment.WaitUntil(() => labels.Contains("Eslesme sync tamam") && status.Text == "Open=0 Locked=0 Closed=0"), LogBox(form).Text);
                 string answer = LogBox(form).Lines.Last(l => l.Contains("\"maps\":"));
                 Assert.Contains("\"integratorAppId\":\"" + appId + "\"", answer);
-                Assert.Contains("\"deviceCsn\":\"OKC1\",\"okcSeriNo\":\"OKC1\",\"posKodu\":\"1\",\"isActive\":true", answer);
+                Assert.Contains("\"okcSeriNo\":\"OKC1\",\"posKodu\":\"1\",\"deviceCsn\":\"OKC1\",\"isActive\":true", answer);
                 Assert.Equal(1, Count(answer, "\"deviceCsn\":\"CSN2\""));
                 Assert.Equal(2, Count(answer, "\"deviceCsn\""));
             }
