@@ -526,8 +526,8 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
                     }
                 }
 
-                ProcessRemoteOrderStatuses(conn, paymentTypes);
                 ProcessMasaGroupClosures(conn, paymentTypes);
+                ProcessRemoteOrderStatuses(conn, paymentTypes);
                 ProcessClosedStateReconciliation(conn, paymentTypes);
 
                 var openStates = GetOpenStates(conn);
