@@ -821,7 +821,7 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
                     InsertEvent(
                         conn,
                         state.AdisyonId,
-                        "CLOSED",
+                        GetStateByAdisyonId(conn, state.AdisyonId).LastStatus,
                         state.OrderNo,
                         state.DeviceCsn,
                         string.IsNullOrWhiteSpace(message) ? "Kapalı adisyon için açık kalan uzak sipariş yeniden finalize edildi." : message);
