@@ -113,6 +113,7 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi
                 _coordinator.OnServiceStarted();
                 _timer.Start();
             };
+            FormClosed += (s, e) => _timer.Stop();
         }
 
         private void LoadActivePos()
