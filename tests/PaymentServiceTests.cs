@@ -61,7 +61,7 @@ namespace QuantumFastSell.Tests
 
             using (Form form = StartForm())
             {
-                Assert.Equal("Basarili 350.0000", WaitTask(taskId));
+                Assert.Equal("Basarili 350.0000", WaitTask(form, taskId));
                 // The device's acquirer (67) is YKB: the card payment takes the YKB row of the belge's warehouse.
                 Assert.Equal("2 350.0000 YKB POS P-YKB", TestEnvironment.Sql("SELECT CONCAT(OdemeTipi, ' ', DovizTutar, ' ', OdemeTipiYazi, ' ', CariPosKodu) FROM BelgeParcaliTahsilatlari WHERE BelgeId = @b", "@b", belgeId));
                 string x = DeviceXData();
@@ -83,7 +83,7 @@ namespace QuantumFastSell.Tests
 
             using (Form form = StartForm())
             {
-                Assert.Equal("Basarili 151.0000", WaitTask(taskId));
+                Assert.Equal("Basarili 151.0000", WaitTask(form, taskId));
                 Assert.Equal("1 151.0000", TestEnvironment.Sql("SELECT CONCAT(OdemeTipi, ' ', DovizTutar) FROM BelgeParcaliTahsilatlari WHERE BelgeId = @b", "@b", belgeId));
                 string x = DeviceXData();
                 Assert.Contains("KISIM 1 %0  TOPLAM: " + 100m.ToString("N2"), x);
@@ -108,17 +108,17 @@ namespace QuantumFastSell.Tests
 
             using (Form form = StartForm())
             {
-                Assert.Equal("Basarili 100.0000", WaitTask(invoice));
-                Assert.Equal("Hatali ", WaitTask(badVkn));
+                Assert.Equal("Basarili 100.0000", WaitTask(form, invoice));
+                Assert.Equal("Hatali ", WaitTask(form, badVkn));
                 Assert.True(Logged(form, 0, "VKN/TCKN 10 veya 11 hane olmali. Mevcut=123456789"));
-                Assert.Equal("Basarili 40.0000", WaitTask(iade));
+                Assert.Equal("Basarili 40.0000", WaitTask(form, iade));
 
                 // No payment type: the sale waits for payment on the device until a cancel-only task comes for the belge.
                 Assert.True(Logged(form, 0, "Odeme gorevi basladi. GorevId=" + waiting));
                 int cancel = Task(waitingBelge, "SadeceIptal", true);
-                Assert.Equal("Hatali ", WaitTask(waiting));
+                Assert.Equal("Hatali ", WaitTask(form, waiting));
                 Assert.True(Logged(form, 0, "Prinono odeme islemi iptal edildi."));
-                Assert.Equal("Basarili ", WaitTask(cancel));
+                Assert.Equal("Basarili ", WaitTask(form, cancel));
 
                 string x = DeviceXData();
                 Assert.Contains("FIS SAYISI: 1  IPTAL: 1  IADE: 1 (" + 40m.ToString("N2") + ")", x);
@@ -274,12 +274,11 @@ namespace QuantumFastSell.Tests
             return Insert("RestaurantOdemeGorevleri", new object[] { "BelgeId", belgeId, "PosId", PosId }.Concat(columnValues).ToArray());
         }
 
-        // "Basarili <BasariliTutar>" or "Hatali <BasariliTutar>" once the program has saved the task.
-        private static string WaitTask(int taskId)
+        // "Basarili <BasariliTutar>" or "Hatali <BasariliTutar>" as the program saved the task once it logged its end.
+        private static string WaitTask(Form form, int taskId)
         {
-            const string sql = "SELECT CONCAT(CASE WHEN Basarili = 1 THEN 'Basarili' WHEN Hatali = 1 THEN 'Hatali' END, ' ', BasariliTutar) FROM RestaurantOdemeGorevleri WHERE Id = @id";
-            TestEnvironment.WaitUntil(() => ((string)TestEnvironment.Sql(sql, "@id", taskId)).Trim().Length > 0, 60000);
-            return (string)TestEnvironment.Sql(sql, "@id", taskId);
+            Assert.True(Logged(form, 0, "GorevId=" + taskId + " "));
+            return (string)TestEnvironment.Sql("SELECT CONCAT(CASE WHEN Basarili = 1 THEN 'Basarili' WHEN Hatali = 1 THEN 'Hatali' END, ' ', BasariliTutar) FROM RestaurantOdemeGorevleri WHERE Id = @id", "@id", taskId);
         }
 
         // What the simulated device holds for the open Z period, read with the SDK's own calls.
