@@ -709,7 +709,8 @@ namespace BranoRen
                 && IsRemoteMissingRetryDue(state);
 
             string raw = "{\"note\":\"Remote order not found during status poll\"}";
-            SaveState(conn, state.AdisyonId, state.BelgeId, state.OrderNo, state.DeviceCsn, false, "REMOTE_MISSING", raw);
+            if (!string.Equals(state.LastStatus, "REMOTE_MISSING", StringComparison.OrdinalIgnoreCase))
+                SaveState(conn, state.AdisyonId, state.BelgeId, state.OrderNo, state.DeviceCsn, false, "REMOTE_MISSING", raw);
 
             if (!HasRecentEvent(conn, state.AdisyonId, "REMOTE_MISSING", 5))
             {

@@ -395,6 +395,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);";
                     error = "Belge insert sonrası BelgeId alınamadı.";
                     return false;
                 }
+                belge = GetBelge(conn, createdBelgeId) ?? belge;
 
                 string detayError;
                 if (!TryInsertFallbackBelgeDetaylari(conn, createdBelgeId, belge, items, closeTime, adisyon.Id, out detayError))
