@@ -97,7 +97,16 @@ sealed class TdsConnection(TcpClient client, string pg)
                 if (data == null)
                     break;
                 if ((status & 0x18) != 0 && session != null)   // RESETCONNECTION: the client took the connection from its pool
-                    session.Reset();
+                {
+                    try
+                    {
+                        session.Reset();
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("reset: " + e.Message);
+                    }
+                }
                 switch (type)
                 {
                     case 0x12: PreLogin(); break;

@@ -90,6 +90,9 @@ sealed class TSqlSession : IDisposable
 
     public void Execute(string sql, Dictionary<string, SqlVar> parameters)
     {
+        Results = new List<ResultSet>();
+        if (pg.State != System.Data.ConnectionState.Open)
+            Reopen();
         try
         {
             Run(sql, parameters);
@@ -97,9 +100,26 @@ sealed class TSqlSession : IDisposable
         catch (Exception e) when (!InTransaction && Results.Count == 0 && IsBroken(e))
         {
             // The PostgreSQL session went away (e.g. a schema load dropped the database): open it again once.
-            pg.Dispose();
-            pg = Open(pgDatabase);
+            Reopen();
             Run(sql, parameters);
+        }
+    }
+
+    // While a schema load makes the database anew it is missing for a moment: wait for it (5 s at most).
+    void Reopen()
+    {
+        pg.Dispose();
+        for (int attempt = 0; ; attempt++)
+        {
+            try
+            {
+                pg = Open(pgDatabase);
+                return;
+            }
+            catch (PostgresException e) when (e.SqlState == "3D000" && attempt < 25)
+            {
+                Thread.Sleep(200);
+            }
         }
     }
 
