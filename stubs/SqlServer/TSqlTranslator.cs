@@ -228,7 +228,13 @@ sealed class TSqlSession : IDisposable
 
     string Create(string name)
     {
-        Admin("CREATE DATABASE \"" + name.Replace("\"", "\"\"") + "\"");
+        try
+        {
+            Admin("CREATE DATABASE \"" + name.Replace("\"", "\"\"") + "\"");
+        }
+        catch (PostgresException e) when (e.SqlState == "42P04")   // made meanwhile by the other process (listener or load)
+        {
+        }
         return name;
     }
 
@@ -840,7 +846,7 @@ sealed class TSqlSession : IDisposable
                 default:
                 {
                     string u = k.Up;
-                    if (IsOp(i + 1, "(") && !(Up(i - 1) is "INTO" or "TABLE" or "REFERENCES" or "JOIN" or "FROM" or "UPDATE" or "ON" or "EXISTS"
+                    if (IsOp(i + 1, "(") && !(Up(i - 1) is "INTO" or "TABLE" or "REFERENCES" or "JOIN" or "FROM" or "UPDATE" or "ON"
                                               || (Up(i - 1) == "INSERT" && !Keywords.Contains(u))))
                     {
                         i = Function(sb, i);
