@@ -309,9 +309,21 @@ sealed class TdsConnection(TcpClient client, string pg)
             byte done = rpc ? (byte)0xFF : (byte)0xFD;
             foreach (var rs in session.Results)
             {
-                if (rs.Names != null)
-                    WriteResultSet(w, rs);
-                Done(w, done, (ushort)(rs.Count >= 0 ? 0x11 : 0x01), rs.CurCmd, Math.Max(rs.Count, 0));
+                var one = new MemoryStream();   // a value that cannot be sent ends the reply with an error, not half a row
+                var o = new BinaryWriter(one);
+                try
+                {
+                    if (rs.Names != null)
+                        WriteResultSet(o, rs);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("error: " + e.Message + Environment.NewLine + "  T-SQL: " + sql.Trim());
+                    error ??= e;
+                    break;
+                }
+                Done(o, done, (ushort)(rs.Count >= 0 ? 0x11 : 0x01), rs.CurCmd, Math.Max(rs.Count, 0));
+                w.Write(one.ToArray());
             }
             if (session.Database != database)
                 EnvChange(w, 1, session.Database, database);
