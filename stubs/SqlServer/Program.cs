@@ -71,8 +71,7 @@ static class Program
 
 sealed class TdsConnection(TcpClient client, string pg)
 {
-    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };   // SQL_Latin1_General_CP1_CI_AS, code page 1252
-    static readonly Encoding Ansi = CodePagesEncoding();
+    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };   // SQL_Latin1_General_CP1_CI_AS
     static long transactionIds;
 
     readonly NetworkStream stream = client.GetStream();
@@ -80,12 +79,6 @@ sealed class TdsConnection(TcpClient client, string pg)
     int packetSize = 4096;
     byte packetId;
     byte[] transactionId = new byte[8];
-
-    static Encoding CodePagesEncoding()
-    {
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        return Encoding.GetEncoding(1252);
-    }
 
     public void Run()
     {
@@ -421,28 +414,12 @@ sealed class TdsConnection(TcpClient client, string pg)
                 value = length switch { 0 => null, 4 => (double)BitConverter.ToSingle(p, i), _ => BitConverter.ToDouble(p, i) };
                 i += length;
                 break;
-            case 0x6E:   // MONEYN
-                i++;
-                length = p[i++];
-                pgType = NpgsqlDbType.Numeric;
-                value = length switch
-                {
-                    0 => null,
-                    4 => BitConverter.ToInt32(p, i) / 10000m,
-                    _ => (((long)BitConverter.ToInt32(p, i) << 32) | BitConverter.ToUInt32(p, i + 4)) / 10000m
-                };
-                i += length;
-                break;
             case 0x6F:   // DATETIMN
                 i++;
                 length = p[i++];
                 pgType = NpgsqlDbType.Timestamp;
-                value = length switch
-                {
-                    0 => null,
-                    4 => new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(p, i)).AddMinutes(BitConverter.ToUInt16(p, i + 2)),
-                    _ => new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(p, i)).AddTicks((long)Math.Round(BitConverter.ToUInt32(p, i + 4) * (TimeSpan.TicksPerSecond / 300.0)))
-                };
+                value = length == 0 ? null
+                    : new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(p, i)).AddTicks((long)Math.Round(BitConverter.ToUInt32(p, i + 4) * (TimeSpan.TicksPerSecond / 300.0)));
                 i += length;
                 break;
             case 0x6A:   // DECIMALN
@@ -463,62 +440,32 @@ sealed class TdsConnection(TcpClient client, string pg)
                 i += length;
                 break;
             }
-            case 0x24:   // GUID
-                i++;
-                length = p[i++];
-                pgType = NpgsqlDbType.Uuid;
-                value = length == 0 ? null : new Guid(p.AsSpan(i, 16));
-                i += length;
-                break;
-            case 0x28:   // DATEN
-                length = p[i++];
-                pgType = NpgsqlDbType.Date;
-                value = length == 0 ? null : new DateTime(1, 1, 1).AddDays(p[i] | p[i + 1] << 8 | p[i + 2] << 16);
-                i += length;
-                break;
-            case 0x29:   // TIMEN
             case 0x2A:   // DATETIME2N
             {
                 int scale = p[i++];
                 length = p[i++];
-                pgType = type == 0x29 ? NpgsqlDbType.Time : NpgsqlDbType.Timestamp;
+                pgType = NpgsqlDbType.Timestamp;
                 if (length == 0)
                 {
                     value = null;
                     break;
                 }
-                int timeLength = type == 0x29 ? length : length - 3;
                 long units = 0;
-                for (int k = timeLength - 1; k >= 0; k--)
+                for (int k = length - 4; k >= 0; k--)
                     units = units << 8 | p[i + k];
-                long ticks = units * (long)Math.Pow(10, 7 - scale);
-                if (type == 0x29)
-                {
-                    value = new TimeSpan(ticks);
-                }
-                else
-                {
-                    int days = p[i + timeLength] | p[i + timeLength + 1] << 8 | p[i + timeLength + 2] << 16;
-                    value = new DateTime(1, 1, 1).AddDays(days).AddTicks(ticks);
-                }
+                int days = p[i + length - 3] | p[i + length - 2] << 8 | p[i + length - 1] << 16;
+                value = new DateTime(1, 1, 1).AddDays(days).AddTicks(units * (long)Math.Pow(10, 7 - scale));
                 i += length;
                 break;
             }
             case 0xE7:   // NVARCHAR
             case 0xEF:   // NCHAR
-            case 0xA7:   // BIGVARCHAR
-            case 0xAF:   // BIGCHAR
-            case 0xA5:   // BIGVARBINARY
-            case 0xAD:   // BIGBINARY
             {
                 int max = BitConverter.ToUInt16(p, i);
-                i += 2;
-                bool binary = type is 0xA5 or 0xAD;
-                if (!binary)
-                    i += 5;   // collation
+                i += 7;   // max length, collation
                 byte[] bytes = max == 0xFFFF ? ReadPlp(p, ref i) : ReadShort(p, ref i);
-                pgType = binary ? NpgsqlDbType.Bytea : NpgsqlDbType.Unknown;
-                value = bytes == null ? null : binary ? bytes : (type is 0xE7 or 0xEF ? Encoding.Unicode : Ansi).GetString(bytes);
+                pgType = NpgsqlDbType.Unknown;
+                value = bytes == null ? null : Encoding.Unicode.GetString(bytes);
                 break;
             }
             default:
@@ -652,13 +599,8 @@ sealed class TdsConnection(TcpClient client, string pg)
                     return new Column(0x6A, 17, (byte)mods[0], (byte)mods[1]);
                 int scale = rows.Where(r => r[index] != null).Select(r => (int)((decimal)r[index]).Scale).DefaultIfEmpty(0).Max();
                 return new Column(0x6A, 17, 38, (byte)Math.Min(scale, 20));
-            case "timestamp":
-            case "timestamp with time zone":
+            case "timestamp":   // timestamp(3) without time zone
             case "timestamp without time zone": return new Column(0x6F, 8, 0, 0);
-            case "date": return new Column(0x28, 3, 0, 0);
-            case "time without time zone": return new Column(0x29, 5, 7, 7);
-            case "uuid": return new Column(0x24, 16, 0, 0);
-            case "bytea": return new Column(0xA5, 0xFFFF, 0, 0);
             case "character varying":
             case "character":
                 return mods.Length == 1 && mods[0] <= 4000 ? new Column(0xE7, mods[0] * 2, 0, 0) : new Column(0xE7, 0xFFFF, 0, 0);
@@ -684,17 +626,9 @@ sealed class TdsConnection(TcpClient client, string pg)
                     w.Write(c.Precision);
                     w.Write(c.Scale);
                     break;
-                case 0x28:
-                    break;
-                case 0x29:
-                    w.Write(c.Scale);
-                    break;
                 case 0xE7:
                     w.Write((ushort)c.Length);
                     w.Write(Collation);
-                    break;
-                case 0xA5:
-                    w.Write((ushort)c.Length);
                     break;
                 default:
                     w.Write((byte)c.Length);
@@ -756,7 +690,7 @@ sealed class TdsConnection(TcpClient client, string pg)
             }
             case 0x6F:
             {
-                var dt = v is DateTimeOffset o ? o.LocalDateTime : Convert.ToDateTime(v);
+                var dt = Convert.ToDateTime(v);
                 int days = (dt.Date - new DateTime(1900, 1, 1)).Days;
                 long ticks = (long)Math.Round(dt.TimeOfDay.Ticks / (TimeSpan.TicksPerSecond / 300.0));
                 if (ticks >= 300L * 86400)
@@ -769,28 +703,9 @@ sealed class TdsConnection(TcpClient client, string pg)
                 w.Write((uint)ticks);
                 break;
             }
-            case 0x28:
-            {
-                int days = (Convert.ToDateTime(v).Date - DateTime.MinValue).Days;
-                w.Write((byte)3);
-                w.Write(new[] { (byte)days, (byte)(days >> 8), (byte)(days >> 16) });
-                break;
-            }
-            case 0x29:
-            {
-                long ticks = ((TimeSpan)v).Ticks;
-                w.Write((byte)5);
-                for (int k = 0; k < 5; k++)
-                    w.Write((byte)(ticks >> (8 * k)));
-                break;
-            }
-            case 0x24:
-                w.Write((byte)16);
-                w.Write(((Guid)v).ToByteArray());
-                break;
             default:
             {
-                byte[] bytes = v as byte[] ?? Encoding.Unicode.GetBytes(v is string s ? s : Convert.ToString(v, inv));
+                byte[] bytes = Encoding.Unicode.GetBytes(v as string ?? Convert.ToString(v, inv));
                 if (c.Length == 0xFFFF)
                 {
                     w.Write((ulong)bytes.Length);

@@ -47,7 +47,7 @@ sealed class TSqlSession : IDisposable
         "THEN", "ELSE", "END", "AS", "ON", "JOIN", "INNER", "LEFT", "RIGHT", "OUTER", "FULL", "CROSS", "ORDER", "BY",
         "GROUP", "HAVING", "ASC", "DESC", "DISTINCT", "UNION", "ALL", "INSERT", "INTO", "VALUES", "UPDATE", "SET",
         "DELETE", "CREATE", "TABLE", "ALTER", "ADD", "COLUMN", "DROP", "PRIMARY", "KEY", "FOREIGN", "REFERENCES",
-        "DEFAULT", "CONSTRAINT", "UNIQUE", "CHECK", "INDEX", "CASCADE", "ESCAPE", "TRUNCATE", "IF", "EXCEPT", "INTERSECT"
+        "DEFAULT", "CONSTRAINT", "UNIQUE", "CHECK", "ESCAPE", "TRUNCATE", "IF", "EXCEPT", "INTERSECT"
     };
 
     static readonly HashSet<string> Starters = new(StringComparer.OrdinalIgnoreCase)
@@ -69,7 +69,6 @@ sealed class TSqlSession : IDisposable
     List<Tok> t = new();
     int pos;
     readonly List<string> used = new();
-    bool dropSortWords;
 
     public string Database { get; private set; }
     public string LoginDatabase { get; }
@@ -245,7 +244,7 @@ sealed class TSqlSession : IDisposable
         cmd.ExecuteNonQuery();
     }
 
-    // What SQL Server has and PostgreSQL lacks: sys views, OBJECT_ID, COL_LENGTH, DB_ID, SERVERPROPERTY,
+    // What SQL Server has and PostgreSQL lacks: sys views, OBJECT_ID, COL_LENGTH, SERVERPROPERTY (EF6 asks it),
     // SCOPE_IDENTITY and + on strings. Names in the sys views compare case-insensitively (citext).
     const string HelperSql = """
         BEGIN;
@@ -257,15 +256,12 @@ sealed class TSqlSession : IDisposable
         CREATE OR REPLACE VIEW sys.columns AS SELECT a.attrelid::int AS object_id, a.attname::citext AS name, a.attnum::int AS column_id
           FROM pg_attribute a JOIN pg_class c ON c.oid = a.attrelid
           WHERE a.attnum > 0 AND NOT a.attisdropped AND c.relnamespace = 'public'::regnamespace;
-        CREATE OR REPLACE VIEW sys.databases AS SELECT datname::citext AS name, oid::int AS database_id FROM pg_database;
         CREATE OR REPLACE FUNCTION object_id(n text, t text DEFAULT NULL) RETURNS int LANGUAGE sql STABLE AS
           $$SELECT c.oid::int FROM pg_class c WHERE c.relnamespace = 'public'::regnamespace AND c.relkind IN ('r', 'p', 'v')
             AND c.relname = lower(regexp_replace(translate(n, '[]"', ''), '^.*\.', ''))$$;
         CREATE OR REPLACE FUNCTION col_length(t text, c text) RETURNS int LANGUAGE sql STABLE AS
           $$SELECT CASE WHEN a.atttypid = 'text'::regtype THEN -1 WHEN a.atttypmod > 4 THEN (a.atttypmod - 4) * 2 ELSE a.attlen END
             FROM pg_attribute a WHERE a.attrelid = object_id(t) AND a.attname = lower(c) AND NOT a.attisdropped$$;
-        CREATE OR REPLACE FUNCTION db_id(n text) RETURNS int LANGUAGE sql STABLE AS
-          $$SELECT oid::int FROM pg_database WHERE lower(datname) = lower(n)$$;
         CREATE OR REPLACE FUNCTION serverproperty(p text) RETURNS text LANGUAGE sql IMMUTABLE AS
           $$SELECT CASE lower(p) WHEN 'engineedition' THEN '3' WHEN 'productversion' THEN '11.0.3128.0' WHEN 'edition' THEN 'Standard Edition' END$$;
         CREATE OR REPLACE FUNCTION scope_identity() RETURNS numeric LANGUAGE plpgsql AS
@@ -606,8 +602,6 @@ sealed class TSqlSession : IDisposable
         string sql;
         if (first == "CREATE" && Up(from + 1) == "TABLE")
             sql = CreateTable(from, to);
-        else if (first == "CREATE" && Find("INDEX", from, to) > 0)
-            sql = CreateIndex(from, to);
         else if (first == "ALTER" && Up(from + 1) == "TABLE")
             sql = AlterTable(from, to);
         else if (first == "UPDATE")
@@ -621,7 +615,7 @@ sealed class TSqlSession : IDisposable
         else
             throw new TSqlException("The statement '" + t[from].Text + " ...' is not supported by this SQL Server stand-in.", 102);
 
-        var rs = sql == null ? new ResultSet() : Query(sql);
+        var rs = Query(sql);
         rs.CurCmd = first switch { "SELECT" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
         if (rs.Names != null)
             rs.Names = ColumnNames(from, to, rs.Names);
@@ -755,8 +749,7 @@ sealed class TSqlSession : IDisposable
             NpgsqlDbType.Smallint => (short)(Convert.ToDecimal(v, c) != 0 ? 1 : 0),
             NpgsqlDbType.Numeric => Convert.ToDecimal(v, c),
             NpgsqlDbType.Double => Convert.ToDouble(v, c),
-            NpgsqlDbType.Real => Convert.ToSingle(v, c),
-            NpgsqlDbType.Timestamp or NpgsqlDbType.Date => DateTime.SpecifyKind(Convert.ToDateTime(v, c), DateTimeKind.Unspecified),
+            NpgsqlDbType.Timestamp => DateTime.SpecifyKind(Convert.ToDateTime(v, c), DateTimeKind.Unspecified),
             NpgsqlDbType.Unknown => v as string ?? Convert.ToString(v, c),
             _ => v
         };
@@ -786,19 +779,12 @@ sealed class TSqlSession : IDisposable
         "bit" => ("smallint", NpgsqlDbType.Smallint),
         "decimal" or "numeric" => ("numeric(" + (arg ?? "18,0") + ")", NpgsqlDbType.Numeric),
         "money" => ("numeric(19,4)", NpgsqlDbType.Numeric),
-        "smallmoney" => ("numeric(10,4)", NpgsqlDbType.Numeric),
         "float" => ("double precision", NpgsqlDbType.Double),
-        "real" => ("real", NpgsqlDbType.Real),
-        "datetime" or "smalldatetime" => ("timestamp(3)", NpgsqlDbType.Timestamp),
+        "datetime" => ("timestamp(3)", NpgsqlDbType.Timestamp),
         "datetime2" => ("timestamp", NpgsqlDbType.Timestamp),
-        "date" => ("date", NpgsqlDbType.Date),
-        "time" => ("time", NpgsqlDbType.Time),
         "nvarchar" or "varchar" => (arg == null || arg == "max" ? "text" : "varchar(" + arg + ")", NpgsqlDbType.Unknown),
         "nchar" or "char" => ("char(" + (arg ?? "1") + ")", NpgsqlDbType.Unknown),
-        "ntext" or "text" or "xml" => ("text", NpgsqlDbType.Unknown),
-        "sysname" => ("varchar(128)", NpgsqlDbType.Unknown),
-        "uniqueidentifier" => ("uuid", NpgsqlDbType.Uuid),
-        "varbinary" or "binary" or "image" => ("bytea", NpgsqlDbType.Bytea),
+        "ntext" or "text" => ("text", NpgsqlDbType.Unknown),
         _ => throw new TSqlException("Type '" + name + "' is not supported by this SQL Server stand-in.", 2715)
     };
 
@@ -885,14 +871,6 @@ sealed class TSqlSession : IDisposable
                         if (u == "OUTER")
                             Emit(sb, "ON TRUE");
                     }
-                    else if (u == "NO" && Up(i + 1) == "ACTION")
-                    {
-                        Emit(sb, "NO ACTION");
-                        i++;
-                    }
-                    else if (u is "ASC" or "DESC" && dropSortWords)
-                    {
-                    }
                     else if (Keywords.Contains(u))
                     {
                         Emit(sb, u);
@@ -943,10 +921,6 @@ sealed class TSqlSession : IDisposable
             return name.ToUpperInvariant() switch
             {
                 "@@ROWCOUNT" => rowCount.ToString(CultureInfo.InvariantCulture),
-                "@@IDENTITY" => "scope_identity()",
-                "@@TRANCOUNT" => InTransaction ? "1" : "0",
-                "@@SPID" => "pg_backend_pid()",
-                "@@VERSION" => "'Microsoft SQL Server stand-in on PostgreSQL'",
                 _ => throw new TSqlException(name + " is not supported by this SQL Server stand-in.", 137)
             };
         }
@@ -974,11 +948,7 @@ sealed class TSqlSession : IDisposable
                 s = "COALESCE(" + A(0) + ", " + A(1) + ")";
                 break;
             case "GETDATE":
-            case "SYSDATETIME":
                 s = "CAST(clock_timestamp() AS timestamp(3))";
-                break;
-            case "GETUTCDATE":
-                s = "CAST(clock_timestamp() AT TIME ZONE 'UTC' AS timestamp(3))";
                 break;
             case "DATEADD":
             {
@@ -987,11 +957,10 @@ sealed class TSqlSession : IDisposable
                     "year" or "yy" or "yyyy" => "year",
                     "month" or "mm" or "m" => "month",
                     "week" or "wk" or "ww" => "week",
-                    "day" or "dd" or "d" or "dayofyear" or "dy" or "y" or "weekday" or "dw" => "day",
+                    "day" or "dd" or "d" => "day",
                     "hour" or "hh" => "hour",
                     "minute" or "mi" or "n" => "minute",
                     "second" or "ss" or "s" => "second",
-                    "millisecond" or "ms" => "millisecond",
                     var other => throw new TSqlException("DATEADD unit " + other + " is not supported.", 155)
                 };
                 s = "(" + A(2) + " + (" + A(1) + ") * INTERVAL '1 " + unit + "')";
@@ -1038,20 +1007,6 @@ sealed class TSqlSession : IDisposable
             case "COUNT":
                 s = "CAST(count(" + Tr(i + 2, close) + ") AS int)";
                 break;
-            case "COUNT_BIG":
-                s = "count(" + Tr(i + 2, close) + ")";
-                break;
-            case "NEWID":
-                s = "gen_random_uuid()";
-                break;
-            case "CHARINDEX":
-                s = "strpos(" + A(1) + ", " + A(0) + ")";
-                break;
-            case "YEAR":
-            case "MONTH":
-            case "DAY":
-                s = "CAST(EXTRACT(" + name + " FROM " + A(0) + ") AS int)";
-                break;
             default:
                 s = name.ToLowerInvariant() + "(" + Tr(i + 2, close) + ")";
                 break;
@@ -1069,11 +1024,10 @@ sealed class TSqlSession : IDisposable
             open++;
         int close = Match(open);
         var items = SplitCommas(open + 1, close).Select(r => TableItem(r.From, r.To));
-        // what follows the column list (ON [PRIMARY], TEXTIMAGE_ON ...) is SQL Server storage
         return "CREATE TABLE " + Tr(from + 2, open) + " (" + string.Join(", ", items) + ")";
     }
 
-    bool IsConstraint(int i) => Up(i) is "CONSTRAINT" or "PRIMARY" or "FOREIGN" or "UNIQUE" or "CHECK" or "INDEX";
+    bool IsConstraint(int i) => Up(i) is "CONSTRAINT" or "PRIMARY" or "FOREIGN" or "UNIQUE" or "CHECK";
 
     string TableItem(int from, int to) => IsConstraint(from) ? Options(from, to) : ColumnDef(from, to);
 
@@ -1083,67 +1037,22 @@ sealed class TSqlSession : IDisposable
         return Quote(t[from].Text) + " " + pg + " " + Options(next, to);
     }
 
-    // Column and constraint options: IDENTITY(s, i) makes an identity column; storage words (CLUSTERED, WITH (...),
-    // ON [PRIMARY], COLLATE x) and ASC/DESC in key lists are dropped.
+    // Column and constraint options: IDENTITY(s, i) makes an identity column.
     string Options(int from, int to)
     {
-        var sb = new StringBuilder();
-        int seg = from;
-        void Flush(int end)
+        int identity = Find("IDENTITY", from, to);
+        if (identity < 0)
+            return Tr(from, to);
+        string seed = "1", step = "1";
+        int after = identity + 1;
+        if (IsOp(after, "("))
         {
-            if (end > seg)
-                Emit(sb, Tr(seg, end));
+            var a = SplitCommas(after + 1, Match(after));
+            seed = Tr(a[0].From, a[0].To);
+            step = a.Count > 1 ? Tr(a[1].From, a[1].To) : "1";
+            after = Match(after) + 1;
         }
-        for (int i = from; i < to; i++)
-        {
-            string u = Up(i);
-            if (u == "IDENTITY")
-            {
-                Flush(i);
-                string seed = "1", step = "1";
-                if (IsOp(i + 1, "("))
-                {
-                    int close = Match(i + 1);
-                    var a = SplitCommas(i + 2, close);
-                    seed = Tr(a[0].From, a[0].To);
-                    step = a.Count > 1 ? Tr(a[1].From, a[1].To) : "1";
-                    i = close;
-                }
-                Emit(sb, "GENERATED BY DEFAULT AS IDENTITY (START WITH " + seed + " INCREMENT BY " + step + ")");
-                seg = i + 1;
-            }
-            else if (u is "CLUSTERED" or "NONCLUSTERED" or "ROWGUIDCOL")
-            {
-                Flush(i);
-                seg = i + 1;
-            }
-            else if ((u == "WITH" && IsOp(i + 1, "(")) || (u == "ON" && t[i + 1].Text.Equals("PRIMARY", StringComparison.OrdinalIgnoreCase))
-                     || u is "COLLATE" or "TEXTIMAGE_ON")
-            {
-                Flush(i);
-                i = u == "WITH" ? Match(i + 1) : i + 1;
-                seg = i + 1;
-            }
-            else if (IsOp(i, "(") && Up(i - 1) is "KEY" or "UNIQUE" or "CLUSTERED" or "NONCLUSTERED")
-            {
-                Flush(i);
-                int close = Match(i);
-                dropSortWords = true;
-                Emit(sb, "(" + Tr(i + 1, close) + ")");
-                dropSortWords = false;
-                i = close;
-                seg = i + 1;
-            }
-        }
-        Flush(to);
-        return sb.ToString();
-    }
-
-    string CreateIndex(int from, int to)
-    {
-        int index = Find("INDEX", from, to);
-        int on = Find("ON", index, to);
-        return "CREATE " + (Find("UNIQUE", from, index) > 0 ? "UNIQUE " : "") + "INDEX ON " + Options(on + 1, to);
+        return Tr(from, identity) + " GENERATED BY DEFAULT AS IDENTITY (START WITH " + seed + " INCREMENT BY " + step + ") " + Tr(after, to);
     }
 
     string AlterTable(int from, int to)
@@ -1153,18 +1062,10 @@ sealed class TSqlSession : IDisposable
             i += 2;
         string table = Tr(from + 2, i + 1);
         i++;
-        if (Up(i) == "WITH")
-            i += 2;
         string u = Up(i);
         if (u == "ADD")
         {
-            var items = SplitCommas(i + 1, to).Select(r =>
-            {
-                int forWord = Find("FOR", r.From, r.To);
-                if (forWord > 0)   // CONSTRAINT DF_x DEFAULT (0) FOR column
-                    return "ALTER COLUMN " + Quote(t[forWord + 1].Text) + " SET " + Tr(Find("DEFAULT", r.From, r.To), forWord);
-                return IsConstraint(r.From) ? "ADD " + Options(r.From, r.To) : "ADD COLUMN " + ColumnDef(r.From, r.To);
-            });
+            var items = SplitCommas(i + 1, to).Select(r => IsConstraint(r.From) ? "ADD " + Options(r.From, r.To) : "ADD COLUMN " + ColumnDef(r.From, r.To));
             return "ALTER TABLE " + table + " " + string.Join(", ", items);
         }
         if (u == "ALTER" && Up(i + 1) == "COLUMN")
@@ -1178,8 +1079,6 @@ sealed class TSqlSession : IDisposable
                 sql += ", ALTER COLUMN " + column + " DROP NOT NULL";
             return sql;
         }
-        if (u is "CHECK" or "NOCHECK")
-            return null;
         return "ALTER TABLE " + table + " " + Tr(i, to);
     }
 
