@@ -184,7 +184,7 @@ sealed class TSqlSession : IDisposable
 
     NpgsqlConnection Open(string pgName)
     {
-        var csb = new NpgsqlConnectionStringBuilder(pgBase) { Database = pgName, Pooling = false, Timezone = TimeZoneInfo.Local.Id };
+        var csb = new NpgsqlConnectionStringBuilder(pgBase) { Database = pgName, Pooling = false, Timezone = TimeZoneInfo.Local.Id, IncludeErrorDetail = true };
         var conn = new NpgsqlConnection(csb.ConnectionString);
         conn.Open();
         return conn;
