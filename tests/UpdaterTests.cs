@@ -117,8 +117,8 @@ namespace QuantumFastSell.Tests
             foreach (string step in new[] { "Update lock alindi.", "Paket indirildi", "Dosya kopyalama tamamlandi.", "Ana uygulama baslatildi.", "Guncelleme tamamlandi.", "Update lock birakildi." })
                 Assert.Contains(step, log);
             string hostLog = Path.Combine(appDir, "QuantumFastSell.log");
-            Assert.True(TestEnvironment.WaitUntil(() => File.Exists(hostLog)));
-            Assert.Contains("STARTED --update-complete --package-last-modified-ticks=638000000000000000", File.ReadAllText(hostLog));
+            Assert.True(TestEnvironment.WaitUntil(() => File.Exists(hostLog) &&
+                File.ReadAllText(hostLog).Contains("STARTED --update-complete --package-last-modified-ticks=638000000000000000")));
             Assert.False(File.Exists(LockFile));
         }
 
