@@ -25,8 +25,9 @@ dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --pg="$PG" --load=db/sche
 out=$(mktemp)
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-  tests/bin/Debug/net48/QuantumFastSell.Tests.dll -parallel none "$@" | tee "$out"
-rc=${PIPESTATUS[0]}
+  tests/bin/Debug/net48/QuantumFastSell.Tests.dll -parallel none "$@" > "$out" 2>&1
+rc=$?
+cat "$out"
 summary=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$out" | tail -1)
 if [ -n "$summary" ]; then
   set -- $(echo "$summary" | grep -oE '[0-9]+')
