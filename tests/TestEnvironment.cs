@@ -89,8 +89,15 @@ namespace QuantumFastSell.Tests
             while (sw.ElapsedMilliseconds < timeoutMs)
             {
                 Application.DoEvents();
-                if (condition())
-                    return true;
+                try
+                {
+                    if (condition())
+                        return true;
+                }
+                catch (SqlException)
+                {
+                    // e.g. BranoRen has not created its state tables yet; the last try below reports a lasting error.
+                }
                 Thread.Sleep(20);
             }
             return condition();
