@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -19,6 +20,8 @@ namespace QuantumFastSell.Tests
         private static PrinonoCompanionForm ShowCompanion(Dictionary<string, string> overrides)
         {
             var form = new PrinonoCompanionForm(new[] { "--config-path=" + TestEnvironment.WriteConfig(TestEnvironment.NewTempDir(), overrides) });
+            // The form's 60 s sync timer is not one of its components; stop it with the form, as the program's exit does.
+            form.Disposed += (s, e) => ((Timer)typeof(PrinonoCompanionForm).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Stop();
             form.Show();
             return form;
         }
