@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using Xunit;
 using static QuantumFastSell.Tests.BranoRenTests;
 
@@ -36,31 +34,6 @@ namespace QuantumFastSell.Tests
 OdemeTutari=@T, OdemeTutariNakit=@T WHERE Id=@A " + alsoSql, "@B", belgeId, "@T", total, "@A", adisyonId);
         }
 
-        // What the payment device does to an order (the API stand-in's control call).
-        private static void Device(string csn, int no, string action, string more)
-        {
-            using (var client = new HttpClient())
-            {
-                var login = client.PostAsync(TestEnvironment.ApiBaseUrl + "/api/login",
-                    new StringContent("{\"username\":\"prinono\",\"password\":\"prinono123\"}", Encoding.UTF8, "application/json")).Result;
-                string token = Json(login.Content.ReadAsByteArrayAsync().Result).Element("accessToken").Value;
-                client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-                string json = "{\"csn\":\"" + csn + "\",\"no\":" + no + ",\"action\":\"" + action + "\"" + more + "}";
-                Assert.True(client.PostAsync(TestEnvironment.ApiBaseUrl + "/api/test/device", new StringContent(json, Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
-            }
-        }
-
-        private static string ApiStatus(string csn, int no)
-        {
-            var order = ApiOrder(csn, no);
-            return order == null ? null : order.Element("status").Value;
-        }
-
-        private static bool HasEvent(int adisyonId, string eventType)
-        {
-            return TestEnvironment.Sql("SELECT TOP 1 1 FROM BranoRenEvents WHERE AdisyonId=@A AND EventType=@E", "@A", adisyonId, "@E", eventType) != null;
-        }
-
         [Fact]
         public void ClosedAtCentre_WithPayment_OrderClosedWithBelgeItemsAndTotals()
         {
@@ -71,10 +44,10 @@ OdemeTutari=@T, OdemeTutariNakit=@T WHERE Id=@A " + alsoSql, "@B", belgeId, "@T"
             BranoRenRun run = Start(overrides, 60);
             try
             {
-                Assert.True(TestEnvironment.WaitUntil(() => ApiStatus(csn, adisyonId) == "OPEN", 20000), run.Trace);
+                Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, adisyonId) == "OPEN", 20000), run.Trace);
                 CloseAtCentre(adisyonId, "", 100m, 20m);
 
-                Assert.True(TestEnvironment.WaitUntil(() => ApiStatus(csn, adisyonId) == "CLOSED", 20000), run.Trace);
+                Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, adisyonId) == "CLOSED", 20000), run.Trace);
                 var order = ApiOrder(csn, adisyonId);
                 Assert.Equal(new[] { "Belge 100", "Belge 20" }, order.Element("items").Elements().Select(i => i.Element("name").Value).ToArray());
                 Assert.Equal(132m, Dec(order.Element("totalAmount")));
@@ -98,11 +71,11 @@ OdemeTutari=@T, OdemeTutariNakit=@T WHERE Id=@A " + alsoSql, "@B", belgeId, "@T"
             BranoRenRun run = Start(overrides, 60);
             try
             {
-                Assert.True(TestEnvironment.WaitUntil(() => ApiStatus(csn, unpaidId) == "OPEN" && ApiStatus(csn, deletedId) == "OPEN", 20000), run.Trace);
+                Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, unpaidId) == "OPEN" && RemoteStatus(TestEnvironment.ApiBaseUrl, csn, deletedId) == "OPEN", 20000), run.Trace);
                 TestEnvironment.Sql("UPDATE RestaurantAdisyonlar SET Kapatildi=1, KapanisZaman=GETDATE() WHERE Id=@A", "@A", unpaidId);
                 TestEnvironment.Sql("DELETE FROM RestaurantAdisyonlar WHERE Id=@A; DELETE FROM RestaurantAdisyonDetay WHERE AdisyonId=@A", "@A", deletedId);
 
-                Assert.True(TestEnvironment.WaitUntil(() => ApiStatus(csn, unpaidId) == "CANCELLED" && ApiStatus(csn, deletedId) == "CANCELLED", 20000), run.Trace);
+                Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, unpaidId) == "CANCELLED" && RemoteStatus(TestEnvironment.ApiBaseUrl, csn, deletedId) == "CANCELLED", 20000), run.Trace);
                 foreach (int id in new[] { unpaidId, deletedId })
                 {
                     Assert.True(TestEnvironment.WaitUntil(() => StateStatus(id) == "CANCELLED" && HasEvent(id, "CANCELLED")), "adisyon " + id + "\n" + run.Trace);
@@ -124,11 +97,11 @@ OdemeTutari=@T, OdemeTutariNakit=@T WHERE Id=@A " + alsoSql, "@B", belgeId, "@T"
             BranoRenRun run = Start(overrides, 60);
             try
             {
-                Assert.True(TestEnvironment.WaitUntil(() => ApiStatus(csn, adisyonId) == "OPEN", 20000), run.Trace);
+                Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, adisyonId) == "OPEN", 20000), run.Trace);
                 // Closed here and recorded as finalized, but the CLOSED push never reached the API.
                 CloseAtCentre(adisyonId, "; UPDATE BranoRenState SET IsClosed=1, LastStatus='CLOSED' WHERE AdisyonId=@A", 100m);
 
-                Assert.True(TestEnvironment.WaitUntil(() => ApiStatus(csn, adisyonId) == "CLOSED" && HasEvent(adisyonId, "CLOSED"), 20000), run.Trace);
+                Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, adisyonId) == "CLOSED" && HasEvent(adisyonId, "CLOSED"), 20000), run.Trace);
             }
             finally
             {
@@ -147,10 +120,10 @@ OdemeTutari=@T, OdemeTutariNakit=@T WHERE Id=@A " + alsoSql, "@B", belgeId, "@T"
             BranoRenRun run = Start(overrides, 60);
             try
             {
-                Assert.True(TestEnvironment.WaitUntil(() => ApiStatus(csn, paidId) == "OPEN" && ApiStatus(csn, siblingId) == "OPEN", 20000), run.Trace);
-                Device(csn, paidId, "pay", ",\"cashAmount\":165");
+                Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, paidId) == "OPEN" && RemoteStatus(TestEnvironment.ApiBaseUrl, csn, siblingId) == "OPEN", 20000), run.Trace);
+                Device(TestEnvironment.ApiBaseUrl, csn, paidId, "pay", ",\"cashAmount\":165");
 
-                Assert.True(TestEnvironment.WaitUntil(() => ApiStatus(csn, siblingId) == "CLOSED", 20000), run.Trace);
+                Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, siblingId) == "CLOSED", 20000), run.Trace);
                 foreach (int id in new[] { paidId, siblingId })
                 {
                     Assert.True((bool)TestEnvironment.Sql("SELECT Kapatildi FROM RestaurantAdisyonlar WHERE Id=@A", "@A", id));
@@ -175,7 +148,7 @@ OdemeTutari=@T, OdemeTutariNakit=@T WHERE Id=@A " + alsoSql, "@B", belgeId, "@T"
             BranoRenRun run = Start(overrides, 60);
             try
             {
-                Assert.True(TestEnvironment.WaitUntil(() => ApiStatus(csn, openId) == "OPEN", 20000), run.Trace);
+                Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, openId) == "OPEN", 20000), run.Trace);
                 int[] commands = new[] { Tuple.Create(openId, "RETRY"), Tuple.Create(openId, "RESET"), Tuple.Create(closedId, "BACKFILL"), Tuple.Create(openId, "SIL") }
                     .Select(c => Insert("INSERT INTO BranoRenCommands (AdisyonId, CommandType, RequestedAt, RequestedBy, Processed) VALUES (@A, @T, GETDATE(), 'test', 0)", "@A", c.Item1, "@T", c.Item2))
                     .ToArray();

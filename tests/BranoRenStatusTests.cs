@@ -4,11 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
-using System.Text;
 using System.Xml.Linq;
 using Xunit;
+using static QuantumFastSell.Tests.BranoRenTests;
 
 namespace QuantumFastSell.Tests
 {
@@ -19,38 +18,6 @@ namespace QuantumFastSell.Tests
         private static int Count(string fromWhere, params object[] nameValuePairs)
         {
             return Convert.ToInt32(TestEnvironment.Sql("SELECT COUNT(*) FROM " + fromWhere, nameValuePairs));
-        }
-
-        private static bool HasEvent(int adisyonId, string eventType)
-        {
-            return Count("BranoRenEvents WHERE AdisyonId=@A AND EventType=@T", "@A", adisyonId, "@T", eventType) > 0;
-        }
-
-        // Logs in to the API at baseUrl, then GETs (or POSTs postJson to) pathAndQuery.
-        private static XElement Api(string baseUrl, string pathAndQuery, string postJson = null)
-        {
-            using (var client = new HttpClient())
-            {
-                var login = client.PostAsync(baseUrl + "/api/login",
-                    new StringContent("{\"username\":\"prinono\",\"password\":\"prinono123\"}", Encoding.UTF8, "application/json")).Result;
-                string token = BranoRenTests.Json(login.Content.ReadAsByteArrayAsync().Result).Element("accessToken").Value;
-                client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-                var response = postJson == null
-                    ? client.GetAsync(baseUrl + pathAndQuery).Result
-                    : client.PostAsync(baseUrl + pathAndQuery, new StringContent(postJson, Encoding.UTF8, "application/json")).Result;
-                return BranoRenTests.Json(response.Content.ReadAsByteArrayAsync().Result);
-            }
-        }
-
-        private static void Device(string baseUrl, string csn, int no, string action, string more = "")
-        {
-            Api(baseUrl, "/api/test/device", "{\"csn\":\"" + csn + "\",\"no\":" + no + ",\"action\":\"" + action + "\"" + more + "}");
-        }
-
-        private static string RemoteStatus(string baseUrl, string csn, int no)
-        {
-            XElement order = Api(baseUrl, "/api/getOrders?csn=" + csn + "&no=" + no).Element("items").Elements().FirstOrDefault();
-            return order == null ? null : order.Element("status").Value;
         }
 
         // A private API stand-in on port, so that the test can lose its orders by restarting it.

@@ -87,18 +87,44 @@ namespace QuantumFastSell.Tests
 VALUES (@A, @M, @F, @Q, 10, @Kdv, @Net, @Genel, 0, 0)", "@A", adisyonId, "@M", malzemeId, "@F", fiyat, "@Q", miktar, "@Kdv", net * 0.1m, "@Net", net, "@Genel", net * 1.1m);
         }
 
-        // The order the API stand-in holds for csn + no, as XML (JSON read by the framework's JSON reader), or null.
-        internal static XElement ApiOrder(string csn, int no)
+        // Logs in to the API at baseUrl, then GETs (or POSTs postJson to) pathAndQuery; the answer as XML (JSON read by the framework's JSON reader).
+        internal static XElement Api(string baseUrl, string pathAndQuery, string postJson = null)
         {
             using (var client = new HttpClient())
             {
-                var login = client.PostAsync(TestEnvironment.ApiBaseUrl + "/api/login",
+                var login = client.PostAsync(baseUrl + "/api/login",
                     new StringContent("{\"username\":\"prinono\",\"password\":\"prinono123\"}", Encoding.UTF8, "application/json")).Result;
                 string token = Json(login.Content.ReadAsByteArrayAsync().Result).Element("accessToken").Value;
                 client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-                byte[] body = client.GetByteArrayAsync(TestEnvironment.ApiBaseUrl + "/api/getOrders?csn=" + csn + "&no=" + no).Result;
-                return Json(body).Element("items").Elements().FirstOrDefault();
+                var response = postJson == null
+                    ? client.GetAsync(baseUrl + pathAndQuery).Result
+                    : client.PostAsync(baseUrl + pathAndQuery, new StringContent(postJson, Encoding.UTF8, "application/json")).Result;
+                return Json(response.Content.ReadAsByteArrayAsync().Result);
             }
+        }
+
+        // The order the API stand-in holds for csn + no, or null.
+        internal static XElement ApiOrder(string csn, int no)
+        {
+            return Api(TestEnvironment.ApiBaseUrl, "/api/getOrders?csn=" + csn + "&no=" + no).Element("items").Elements().FirstOrDefault();
+        }
+
+        internal static string RemoteStatus(string baseUrl, string csn, int no)
+        {
+            XElement order = Api(baseUrl, "/api/getOrders?csn=" + csn + "&no=" + no).Element("items").Elements().FirstOrDefault();
+            return order == null ? null : order.Element("status").Value;
+        }
+
+        // What the payment device does to an order (the API stand-in's control call).
+        internal static void Device(string baseUrl, string csn, int no, string action, string more = "")
+        {
+            XElement answer = Api(baseUrl, "/api/test/device", "{\"csn\":\"" + csn + "\",\"no\":" + no + ",\"action\":\"" + action + "\"" + more + "}");
+            Assert.Null(answer.Element("error"));
+        }
+
+        internal static bool HasEvent(int adisyonId, string eventType)
+        {
+            return TestEnvironment.Sql("SELECT TOP 1 1 FROM BranoRenEvents WHERE AdisyonId=@A AND EventType=@E", "@A", adisyonId, "@E", eventType) != null;
         }
 
         internal static XElement Json(byte[] json)
