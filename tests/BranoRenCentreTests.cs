@@ -76,10 +76,9 @@ OdemeTutari=@T, OdemeTutariNakit=@T WHERE Id=@A " + alsoSql, "@B", belgeId, "@T"
                 TestEnvironment.Sql("DELETE FROM RestaurantAdisyonlar WHERE Id=@A; DELETE FROM RestaurantAdisyonDetay WHERE AdisyonId=@A", "@A", deletedId);
 
                 Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, unpaidId) == "CANCELLED" && RemoteStatus(TestEnvironment.ApiBaseUrl, csn, deletedId) == "CANCELLED", 20000), run.Trace);
-                foreach (int id in new[] { unpaidId, deletedId })
-                {
-                    Assert.True(TestEnvironment.WaitUntil(() => StateStatus(id) == "CANCELLED" && HasEvent(id, "CANCELLED")), "adisyon " + id + "\n" + run.Trace);
-                }
+                // The adisyon closed at the centre is finalized (event CLOSED) with its order CANCELLED; the deleted one is cancelled.
+                Assert.True(TestEnvironment.WaitUntil(() => StateStatus(unpaidId) == "CANCELLED" && HasEvent(unpaidId, "CLOSED")), run.Trace);
+                Assert.True(TestEnvironment.WaitUntil(() => StateStatus(deletedId) == "CANCELLED" && HasEvent(deletedId, "CANCELLED")), run.Trace);
             }
             finally
             {
@@ -121,13 +120,14 @@ OdemeTutari=@T, OdemeTutariNakit=@T WHERE Id=@A " + alsoSql, "@B", belgeId, "@T"
             try
             {
                 Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, paidId) == "OPEN" && RemoteStatus(TestEnvironment.ApiBaseUrl, csn, siblingId) == "OPEN", 20000), run.Trace);
-                Device(TestEnvironment.ApiBaseUrl, csn, paidId, "pay", ",\"cashAmount\":165");
+                // The device takes the whole table's amount on one order and holds it LOCKED.
+                Device(TestEnvironment.ApiBaseUrl, csn, paidId, "pay", ",\"cashAmount\":165,\"close\":false");
 
-                Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, siblingId) == "CLOSED", 20000), run.Trace);
+                Assert.True(TestEnvironment.WaitUntil(() => RemoteStatus(TestEnvironment.ApiBaseUrl, csn, paidId) == "CLOSED" && RemoteStatus(TestEnvironment.ApiBaseUrl, csn, siblingId) == "CLOSED", 20000), run.Trace);
                 foreach (int id in new[] { paidId, siblingId })
                 {
                     Assert.True((bool)TestEnvironment.Sql("SELECT Kapatildi FROM RestaurantAdisyonlar WHERE Id=@A", "@A", id));
-                    Assert.True(HasEvent(id, "MASA_GROUP_AUTO_CLOSE") || HasEvent(id, "MASA_PROPAGATE_FROM_CLOSED"), "adisyon " + id + "\n" + run.Trace);
+                    Assert.True(HasEvent(id, "MASA_GROUP_AUTO_CLOSE"), "adisyon " + id + "\n" + run.Trace);
                 }
             }
             finally

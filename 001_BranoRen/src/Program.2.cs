@@ -25,7 +25,7 @@ namespace BranoRen
                     string finalizeMessage;
                     if (TryFinalizeClosedAdisyonState(conn, state, adisyon, paymentTypes, out finalizeMessage))
                     {
-                        InsertEvent(conn, state.AdisyonId, GetStateByAdisyonId(conn, state.AdisyonId).LastStatus, state.OrderNo, state.DeviceCsn, finalizeMessage);
+                        InsertEvent(conn, state.AdisyonId, "CLOSED", state.OrderNo, state.DeviceCsn, finalizeMessage);
                     }
                     else
                     {

@@ -653,7 +653,7 @@ END", conn))
             }
             catch (Exception ex)
             {
-                WriteTrace("WRN", "OnlineMusteri kolonu kontrol/olusturma hatasi: " + ex.Message);
+                WriteTrace("WARN", "OnlineMusteri kolonu kontrol/olusturma hatasi: " + ex.Message);
             }
         }
 

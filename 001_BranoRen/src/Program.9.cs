@@ -240,7 +240,7 @@ WHERE a.Id = @AdisyonId
             }
             catch (Exception ex)
             {
-                WriteTrace("WRN", "Online paket kontrol hatasi. AdisyonId=" + adisyon.Id.ToString(CultureInfo.InvariantCulture) + " Hata=" + ex.Message);
+                WriteTrace("WARN", "Online paket kontrol hatasi. AdisyonId=" + adisyon.Id.ToString(CultureInfo.InvariantCulture) + " Hata=" + ex.Message);
                 return false;
             }
         }

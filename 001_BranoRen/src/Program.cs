@@ -526,8 +526,8 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
                     }
                 }
 
-                ProcessMasaGroupClosures(conn, paymentTypes);
                 ProcessRemoteOrderStatuses(conn, paymentTypes);
+                ProcessMasaGroupClosures(conn, paymentTypes);
                 ProcessClosedStateReconciliation(conn, paymentTypes);
 
                 var openStates = GetOpenStates(conn);
@@ -821,7 +821,7 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
                     InsertEvent(
                         conn,
                         state.AdisyonId,
-                        GetStateByAdisyonId(conn, state.AdisyonId).LastStatus,
+                        "CLOSED",
                         state.OrderNo,
                         state.DeviceCsn,
                         string.IsNullOrWhiteSpace(message) ? "Kapalı adisyon için açık kalan uzak sipariş yeniden finalize edildi." : message);

@@ -102,8 +102,9 @@ app.MapGet("/api/getOrderStatusCounts", (string? integratorAppId) =>
     }
 });
 
-// The payment device: {id | csn + no, action: lock | pay | cancel | error, cashAmount, cardAmount, acquirerName}.
-// pay records the cash and card payments and closes the order.
+// The payment device: {id | csn + no, action: lock | pay | cancel | error, cashAmount, cardAmount, acquirerName, close}.
+// pay records the cash and card payments and closes the order; with "close": false the order stays LOCKED, as the
+// device holds it while it takes payments.
 app.MapPost("/api/test/device", (JsonObject body) =>
 {
     string? id = (string?)body["id"];
@@ -127,7 +128,7 @@ app.MapPost("/api/test/device", (JsonObject body) =>
                     payments.Add(new JsonObject { ["type"] = "CASH", ["amount"] = cash, ["acquirerName"] = null, ["createdAt"] = DateTime.UtcNow });
                 if (card > 0m)
                     payments.Add(new JsonObject { ["type"] = "CARD", ["amount"] = card, ["acquirerName"] = (string?)body["acquirerName"], ["createdAt"] = DateTime.UtcNow });
-                order["status"] = "CLOSED";
+                order["status"] = body["close"]?.GetValue<bool>() == false ? "LOCKED" : "CLOSED";
                 break;
             default:
                 return Results.Json(new { error = "Gecersiz islem: " + body["action"] }, statusCode: 400);
