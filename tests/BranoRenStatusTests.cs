@@ -120,6 +120,36 @@ namespace QuantumFastSell.Tests
         }
 
         [Fact]
+        public void ClosedOnDeviceWithoutPaymentDetail_ClosedError_OrderStaysClosed()
+        {
+            var overrides = new Dictionary<string, string>();
+            int masaId;
+            string csn = BranoRenTests.SeedDevice(overrides, out masaId);
+            int adisyonId = BranoRenTests.SeedAdisyon(csn, masaId);
+            BranoRenTests.SeedItem(adisyonId, "Çay", 100m, 1m);
+            BranoRenTests.BranoRenRun run = BranoRenTests.Start(overrides, 60);
+            try
+            {
+                Assert.True(TestEnvironment.WaitUntil(() => BranoRenTests.StateStatus(adisyonId) == "OPEN", 20000), run.Trace);
+                Device(TestEnvironment.ApiBaseUrl, csn, adisyonId, "pay");
+                Assert.True(TestEnvironment.WaitUntil(() => HasEvent(adisyonId, "CLOSED_ERROR"), 15000), run.Trace);
+
+                // Later cycles do not push the order the device closed back as OPEN.
+                int cycles = run.Count("Sync cycle");
+                Assert.True(TestEnvironment.WaitUntil(() => run.Count("Sync cycle") >= cycles + 3, 15000), run.Trace);
+                Assert.Equal("CLOSED", RemoteStatus(TestEnvironment.ApiBaseUrl, csn, adisyonId));
+                Assert.Equal("CLOSED_ERROR", BranoRenTests.StateStatus(adisyonId));
+                Assert.Equal(1, run.Count("POST /api/internal/upsertOrder Status=OPEN, No=" + adisyonId + ","));
+            }
+            finally
+            {
+                run.Process.Kill();
+                TestEnvironment.Sql("UPDATE RestaurantAdisyonlar SET Kapatildi=1, KapanisZaman=GETDATE() WHERE Id=@A", "@A", adisyonId);
+                TestEnvironment.Sql("UPDATE BranoRenState SET IsClosed=1 WHERE AdisyonId=@A", "@A", adisyonId);
+            }
+        }
+
+        [Fact]
         public void PaidInCash_AdisyonClosed_BelgeKasaCariRecords_PrintQueued()
         {
             var overrides = new Dictionary<string, string>();

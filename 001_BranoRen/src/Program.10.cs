@@ -327,7 +327,8 @@ WHERE AdisyonId=@AdisyonId
             }
         }
 
-        // Hash aynı olsa da uzak sipariş aktif (OPEN/LOCKED) bilinmiyorsa yeniden push edilir.
+        // Hash aynı olsa da uzak sipariş aktif (OPEN/LOCKED) bilinmiyorsa yeniden push edilir; cihazın kapattığı
+        // (CLOSED_ERROR: yerel kapanış bekliyor) sipariş yeniden OPEN gönderilmez.
         private static bool ShouldForceRepushForOpenOrder(StateRow state, InternalUpsertOrderRequest payload)
         {
             if (state == null || payload == null)
@@ -341,7 +342,7 @@ WHERE AdisyonId=@AdisyonId
             }
 
             var status = (state.LastStatus ?? string.Empty).Trim().ToUpperInvariant();
-            return status != "OPEN" && status != "LOCKED" && status != "REMOTE_MISSING";
+            return status != "OPEN" && status != "LOCKED" && status != "REMOTE_MISSING" && status != "CLOSED_ERROR";
         }
 
         private static string SafeSnippet(string text, int maxLength)
