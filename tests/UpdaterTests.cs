@@ -138,6 +138,26 @@ namespace QuantumFastSell.Tests
             Assert.Contains("Update lock birakildi.", log);
             Assert.False(File.Exists(LockFile));
             Assert.False(File.Exists(Path.Combine(appDir, "update.lastmodified.txt")));
+
+            // While another update holds a fresh lock, a second updater stops and leaves that update's lock and temp files.
+            string zip = Path.Combine(Path.GetTempPath(), "QuantumFastSell_Update.zip");
+            string extract = Path.Combine(Path.GetTempPath(), "QuantumFastSell_Extract_" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(LockFile, "calisan guncelleme");
+            File.WriteAllText(zip, "indiriliyor");
+            Directory.CreateDirectory(extract);
+            try
+            {
+                messages = RunUpdater("--parent-pid=999999", "--source-url=" + url + "package.zip", "--app-dir=" + appDir, "--exe-name=Quantum Fast Sell.exe");
+                Assert.Contains("Baska bir guncelleme islemi zaten calisiyor.", Assert.Single(messages));
+                Assert.True(File.Exists(LockFile) && File.Exists(zip) && Directory.Exists(extract));
+            }
+            finally
+            {
+                File.Delete(LockFile);
+                File.Delete(zip);
+                if (Directory.Exists(extract))
+                    Directory.Delete(extract);
+            }
         }
     }
 }

@@ -85,14 +85,16 @@ namespace Quantum_Fast_Sell_Updater
         {
             string zipPath = Path.Combine(Path.GetTempPath(), "QuantumFastSell_Update.zip");
             string extractPath = Path.Combine(Path.GetTempPath(), "QuantumFastSell_Extract_" + Guid.NewGuid().ToString("N"));
+            bool lockAcquired = false;
 
             try
             {
                 Log("Updater basladi.");
+                AcquireLock();
+                lockAcquired = true;
+                Log("Update lock alindi.");
                 CleanupStaleTempArtifacts();
                 Log("Stale temp artefakt kontrolu tamamlandi.");
-                AcquireLock();
-                Log("Update lock alindi.");
                 await WaitForParentExitAsync();
                 Log("Parent process kapanis kontrolu tamamlandi.");
                 await DownloadAsync(zipPath);
@@ -120,10 +122,14 @@ namespace Quantum_Fast_Sell_Updater
             }
             finally
             {
-                CleanupTemp(zipPath, extractPath);
-                Log("Temp dosya temizligi tamamlandi.");
-                ReleaseLock();
-                Log("Update lock birakildi.");
+                // Lock alinamadiysa zip ve lock calisan diger guncellemeye aittir.
+                if (lockAcquired)
+                {
+                    CleanupTemp(zipPath, extractPath);
+                    Log("Temp dosya temizligi tamamlandi.");
+                    ReleaseLock();
+                    Log("Update lock birakildi.");
+                }
             }
         }
 
