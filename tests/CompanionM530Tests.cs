@@ -29,6 +29,14 @@ namespace QuantumFastSell.Tests
                 send.PerformClick();
                 Assert.True(TestEnvironment.WaitUntil(() => log.Text.Contains("M530 bagli cihaz yok.")));
 
+                // The port is taken by another program: the start fails in the log and the button stays "Baslat".
+                var other = new TcpListener(System.Net.IPAddress.Any, 19100);
+                other.Start();
+                start.PerformClick();
+                Assert.True(TestEnvironment.WaitUntil(() => log.Text.Contains("M530 START ERROR")));
+                Assert.Equal("M530 Server Baslat", start.Text);
+                other.Stop();
+
                 start.PerformClick();
                 Assert.True(TestEnvironment.WaitUntil(() => log.Text.Contains("M530 server basladi.")));
                 Assert.Equal("M530 Server Durdur", start.Text);

@@ -389,7 +389,16 @@ ORDER BY Id";
             _m530Port = port;
             _m530ServerCts = new CancellationTokenSource();
             _m530Listener = new TcpListener(IPAddress.Any, _m530Port);
-            _m530Listener.Start();
+            try
+            {
+                _m530Listener.Start();
+            }
+            catch (Exception ex)
+            {
+                StopM530Server();
+                Log("M530 START ERROR: " + ex.Message);
+                return;
+            }
             _btnStartM530Server.Text = "M530 Server Durdur";
             Log(string.Format("M530 server basladi. AppName={0}, Port={1}", _m530ApplicationName, _m530Port));
             await AcceptM530ClientAsync(_m530ServerCts.Token);
@@ -440,8 +449,7 @@ ORDER BY Id";
             }
             finally
             {
-                if (_m530Client == socket)
-                    ReplaceM530Client(null);
+                Interlocked.CompareExchange(ref _m530Client, null, socket);
                 try { socket?.Dispose(); } catch { }
                 Log("M530 DISCONNECTED");
             }
@@ -487,8 +495,7 @@ ORDER BY Id";
 
         private void ReplaceM530Client(Socket socket)
         {
-            var old = _m530Client;
-            _m530Client = socket;
+            var old = Interlocked.Exchange(ref _m530Client, socket);
             try
             {
                 if (old != null && old != socket)
