@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 using static QuantumFastSell.Tests.BranoRenTests;
@@ -155,6 +158,7 @@ namespace QuantumFastSell.Tests
             var overrides = new Dictionary<string, string>();
             string csn, sirket;
             int adisyonId = SeedPaidAdisyon(overrides, out csn, out sirket);
+            int ambarId = BranoRenTests.Insert("INSERT INTO MalzemeAmbarlari (SirketKodu, AmbarKodu) VALUES (@S, 'D1')", "@S", sirket);
 
             BranoRenTests.BranoRenRun run = BranoRenTests.Start(overrides, 60);
             try
@@ -172,6 +176,8 @@ namespace QuantumFastSell.Tests
             Assert.Equal(1, Count("RestaurantAdisyonlar WHERE Id=@A AND Kapatildi=1 AND OdemeTutariNakit=154 AND KapanisOdemeTipiAdi=N'Nakit'", "@A", adisyonId));
             Assert.Equal(1, Count("Belgeler WHERE BelgeId=@B AND AdisyonId=@A AND GenelToplam=154 AND OdemeTipi=1", "@B", belgeId, "@A", adisyonId));
             Assert.Equal(2, Count("BelgeDetaylari d JOIN Belgeler b ON b.BelgeId=d.BelgeId WHERE d.BelgeId=@B AND d.No=b.No AND d.CariHesapId=b.CariId", "@B", belgeId));
+            // No OndegerAmbarKodu setting: the company's warehouse.
+            Assert.Equal(2, Count("BelgeDetaylari d JOIN Belgeler b ON b.BelgeId=d.BelgeId WHERE d.BelgeId=@B AND d.AmbarKodu='D1' AND b.AmbarId=@M", "@B", belgeId, "@M", ambarId));
             Assert.Equal(1, Count("KasaFisleri f JOIN KasaKartlari k ON k.ID=f.KasaId WHERE f.PerakendeFisId=@B AND f.Toplam=154 AND k.SirketKodu=@S", "@B", belgeId, "@S", sirket));
             Assert.Equal(1, Count("CariHareketleri WHERE HareketModul=3 AND HareketBelgeId=@B AND Turu=27 AND Borc=154", "@B", belgeId));
             Assert.Equal(1, Count("CariHareketleri WHERE HareketModul=4 AND PerakendeFisId=@B AND Alacak=154", "@B", belgeId));
@@ -243,6 +249,18 @@ namespace QuantumFastSell.Tests
             Assert.Equal(1, Count("RestaurantAdisyonlar WHERE Id=@A AND EAdsiyonNo=@No", "@A", adisyonId, "@No", no));
             Assert.Contains("MakbuzBasMatbu AdisyonId=" + adisyonId + " ", File.ReadAllText(Path.Combine(run.AppDir, "QuantumFastSell.log")));
             Assert.Equal(0, Count("RestaurantYazdirmalari WHERE YazdirilacakBelgeId=@A", "@A", adisyonId));
+
+            // Stations asking for the next e-Adisyon number at the same time each get a number of their own.
+            MethodInfo nextNumber = Assembly.LoadFrom(Path.Combine(TestEnvironment.RepoRoot, "001_BranoRen", "bin", "Debug", "net48", "BranoRen.exe"))
+                .GetType("BranoRen.Program").GetMethod("GetNextNumber", BindingFlags.NonPublic | BindingFlags.Static);
+            var numbers = new ConcurrentBag<string>();
+            Parallel.For(0, 4, station =>
+            {
+                using (var conn = TestEnvironment.OpenDatabase())
+                    for (int i = 0; i < 10; i++)
+                        numbers.Add((string)nextNumber.Invoke(null, new object[] { conn, 16, 15 }));
+            });
+            Assert.Equal(40, numbers.Distinct().Count());
         }
     }
 }

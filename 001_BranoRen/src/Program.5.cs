@@ -328,7 +328,7 @@ ORDER BY d.Id";
                 int plasiyer = ResolvePlasiyerId(conn, adisyon, lastPlasiyer, sirket);
                 int configuredCariId = ResolveConfiguredDefaultCariId(conn, sirket);
                 int cari = belge.CariId > 0 ? belge.CariId : (configuredCariId > 0 ? configuredCariId : lastCari);
-                DateTime tarih = belge.Tarih ?? closeTime;
+                DateTime tarih = closeTime;
                 string ozelKod = GetMasaAdi(conn, adisyon.MasaId);
 
                 decimal gross = Math.Round(belge.Brut ?? belge.GenelToplam ?? 0m, 2, MidpointRounding.AwayFromZero);
@@ -342,6 +342,7 @@ ORDER BY d.Id";
                 bool hasBelgeNoColumn = HasColumn(conn, "Belgeler", "BelgeNo");
                 string belgeNoRef = GetBelgeNoReference(adisyon);
                 string insertQ = @"
+BEGIN TRANSACTION;
 INSERT INTO Belgeler
 (
     No, Turu, Tarih, Vade, Aciklama, SirketKodu, BolumKodu, PlasiyerId, CariId,
@@ -393,6 +394,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);";
                 if (createdBelgeId <= 0)
                 {
                     error = "Belge insert sonrası BelgeId alınamadı.";
+                    RollbackFallbackBelge(conn);
                     return false;
                 }
                 belge = GetBelge(conn, createdBelgeId) ?? belge;
@@ -401,6 +403,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);";
                 if (!TryInsertFallbackBelgeDetaylari(conn, createdBelgeId, belge, items, closeTime, adisyon.Id, out detayError))
                 {
                     error = detayError;
+                    RollbackFallbackBelge(conn);
                     return false;
                 }
 
@@ -408,15 +411,36 @@ SELECT CAST(SCOPE_IDENTITY() AS INT);";
                 if (!TryInsertFallbackBelgeCariHareket(conn, createdBelgeId, belge, adisyon.Id, closeTime, out carihareketError))
                 {
                     error = carihareketError;
+                    RollbackFallbackBelge(conn);
                     return false;
                 }
 
+                using (var commit = new SqlCommand("COMMIT TRANSACTION", conn))
+                {
+                    commit.ExecuteNonQuery();
+                }
                 return true;
             }
             catch (Exception ex)
             {
                 error = ex.Message;
+                RollbackFallbackBelge(conn);
                 return false;
+            }
+        }
+
+        // Belge başlığı, detayları ve cari hareketi birlikte yazılır; biri olmazsa hiçbiri kalmaz.
+        private static void RollbackFallbackBelge(SqlConnection conn)
+        {
+            try
+            {
+                using (var cmd = new SqlCommand("IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION", conn))
+                {
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch
+            {
             }
         }
 

@@ -320,7 +320,7 @@ ORDER BY Id";
 
         private static string GetDefaultAmbarKodu(SqlConnection conn, string sirketKodu)
         {
-            var overrideAmbarKodu = GetConfig("OndegerAmbarKodu", "0");
+            var overrideAmbarKodu = GetConfig("OndegerAmbarKodu", string.Empty);
             if (!string.IsNullOrWhiteSpace(overrideAmbarKodu))
             {
                 return overrideAmbarKodu;
@@ -348,7 +348,7 @@ ORDER BY ID";
                 return masaAmbarKodu.Trim();
             }
 
-            var overrideAmbarKodu = GetConfig("OndegerAmbarKodu", "0");
+            var overrideAmbarKodu = GetConfig("OndegerAmbarKodu", string.Empty);
             if (!string.IsNullOrWhiteSpace(overrideAmbarKodu))
             {
                 return overrideAmbarKodu.Trim();

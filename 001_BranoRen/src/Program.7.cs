@@ -418,8 +418,9 @@ WHERE CommandId=@CommandId";
 
             if (cardAmount > 0m)
             {
-                allSucceeded &= TryCreateKartPaymentRecordsByAcquirer(conn, adisyon, belge, cardAmount, kapanisZamani, paymentTypes, state.DeviceCsn, prinonoPayments, selectedPacs, out finalError);
-                if (!allSucceeded) message += " Kart Kaydı Hatası: " + finalError;
+                bool kartSucceeded = TryCreateKartPaymentRecordsByAcquirer(conn, adisyon, belge, cardAmount, kapanisZamani, paymentTypes, state.DeviceCsn, prinonoPayments, selectedPacs, out finalError);
+                allSucceeded &= kartSucceeded;
+                if (!kartSucceeded) message += " Kart Kaydı Hatası: " + finalError;
             }
 
 

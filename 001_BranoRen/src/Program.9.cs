@@ -131,10 +131,10 @@ ORDER BY PosId";
         {
             using (var cmd = new SqlCommand(@"
 DECLARE @onek nvarchar(50), @uzunluk int, @no int;
-SELECT TOP 1 @onek=ISNULL(Onek,''), @uzunluk=ISNULL(Uzunluk,0), @no=ISNULL(No,0)+1 FROM NumaraSablonu WHERE ModulNo=@Modul AND Islemtipi=@Type;
+SELECT TOP 1 @onek=ISNULL(Onek,''), @uzunluk=ISNULL(Uzunluk,0) FROM NumaraSablonu WHERE ModulNo=@Modul AND Islemtipi=@Type;
 IF @uzunluk > 0
 BEGIN
-    UPDATE NumaraSablonu SET No=No+1 WHERE ModulNo=@Modul AND Islemtipi=@Type;
+    UPDATE NumaraSablonu SET @no=No=ISNULL(No,0)+1 WHERE ModulNo=@Modul AND Islemtipi=@Type;
     SELECT @onek + RIGHT('000000000000000000000000000000000' + CAST(@no as nvarchar), @uzunluk - LEN(@onek));
 END
 ELSE

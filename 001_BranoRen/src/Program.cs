@@ -282,8 +282,10 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
         {
             try
             {
-                var process = Process.GetProcessById(pid);
-                return process != null && !process.HasExited;
+                using (var process = Process.GetProcessById(pid))
+                {
+                    return process != null && !process.HasExited;
+                }
             }
             catch
             {

@@ -2,7 +2,7 @@
 // Plain rules: every table and column name is lower-cased and quoted for PostgreSQL (names stay case-insensitive as in
 // SQL Server) and a result column takes the spelling the query wrote; BIT is stored as smallint (so 0/1 compare and mix
 // with int as in SQL Server) and every smallint result goes back as bit, so SMALLINT/TINYINT are stored as integer.
-// Control flow (IF/ELSE, BEGIN/END, DECLARE, SET @v, SELECT @v = ..., USE) is run here; every other statement is
+// Control flow (IF/ELSE, BEGIN/END, DECLARE, SET @v, SELECT @v = ..., USE, BEGIN TRAN/COMMIT/ROLLBACK) is run here; every other statement is
 // translated on its own and sent to PostgreSQL with the variables it uses as $1, $2, ...
 using System.Globalization;
 using System.Text;
@@ -69,6 +69,7 @@ sealed class TSqlSession : IDisposable
     List<Tok> t = new();
     int pos;
     readonly List<string> used = new();
+    readonly List<(string Name, string Column)> setVars = new();
 
     public string Database { get; private set; }
     public string LoginDatabase { get; }
@@ -496,6 +497,26 @@ sealed class TSqlSession : IDisposable
                 }
                 return;
             }
+            case "BEGIN" when Up(pos + 1) is "TRAN" or "TRANSACTION":
+                pos += 2;
+                if (run)
+                    Begin();
+                return;
+            case "COMMIT":
+            case "ROLLBACK":
+            {
+                bool commit = Up(pos) == "COMMIT";
+                pos += Up(pos + 1) is "TRAN" or "TRANSACTION" or "WORK" ? 2 : 1;
+                if (!run)
+                    return;
+                if (!InTransaction)
+                    throw new TSqlException("The " + (commit ? "COMMIT" : "ROLLBACK") + " TRANSACTION request has no corresponding BEGIN TRANSACTION.", commit ? 3902 : 3903);
+                if (commit)
+                    Commit();
+                else
+                    Rollback();
+                return;
+            }
             case "BEGIN":
                 pos++;
                 while (true)
@@ -605,7 +626,12 @@ sealed class TSqlSession : IDisposable
         else if (first == "ALTER" && Up(from + 1) == "TABLE")
             sql = AlterTable(from, to);
         else if (first == "UPDATE")
+        {
+            setVars.Clear();
             sql = Update(from, to);
+            if (setVars.Count > 0)
+                sql += " RETURNING " + string.Join(", ", setVars.Select(v => Quote(v.Column)));
+        }
         else if (first == "INSERT")
             sql = "INSERT " + (Up(from + 1) == "INTO" ? "" : "INTO ") + Translate(from + 1, to);
         else if (first == "DELETE")
@@ -616,6 +642,13 @@ sealed class TSqlSession : IDisposable
             throw new TSqlException("The statement '" + t[from].Text + " ...' is not supported by this SQL Server stand-in.", 102);
 
         var rs = Query(sql);
+        if (first == "UPDATE" && setVars.Count > 0)
+        {
+            // SET @v = column = expr: @v takes the column's new value (of the last row updated); no result set is sent.
+            for (int k = 0; k < setVars.Count && rs.Rows.Count > 0; k++)
+                Var(setVars[k].Name).Value = Coerce(rs.Rows[^1][k], Var(setVars[k].Name).Type);
+            rs.Names = null;
+        }
         rs.CurCmd = first switch { "SELECT" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
         if (rs.Names != null)
             rs.Names = ColumnNames(from, to, rs.Names);
@@ -921,6 +954,7 @@ sealed class TSqlSession : IDisposable
             return name.ToUpperInvariant() switch
             {
                 "@@ROWCOUNT" => rowCount.ToString(CultureInfo.InvariantCulture),
+                "@@TRANCOUNT" => InTransaction ? "1" : "0",
                 _ => throw new TSqlException(name + " is not supported by this SQL Server stand-in.", 137)
             };
         }
@@ -1124,7 +1158,16 @@ sealed class TSqlSession : IDisposable
                + (whereSql != null ? " AND (" + whereSql + ")" : "");
     }
 
-    // a = 1, x.b = 2: PostgreSQL takes the column names without their table.
+    // a = 1, x.b = 2: PostgreSQL takes the column names without their table. SET @v = a = expr is noted in setVars.
     string SetList(int from, int to) =>
-        string.Join(", ", SplitCommas(from, to).Select(r => Tr(IsOp(r.From + 1, ".") ? r.From + 2 : r.From, r.To)));
+        string.Join(", ", SplitCommas(from, to).Select(r =>
+        {
+            int i = r.From;
+            if (t[i].Kind == TokKind.Var && IsOp(i + 1, "="))
+            {
+                setVars.Add((t[i].Text, t[i + 2].Text));
+                i += 2;
+            }
+            return Tr(IsOp(i + 1, ".") ? i + 2 : i, r.To);
+        }));
 }
