@@ -90,6 +90,12 @@ namespace QuantumFastSell.Tests
                 Assert.Contains("KISIM 4 %20  TOPLAM: " + 30m.ToString("N2"), x);
                 Assert.Contains("KISIM 3 %10  TOPLAM: " + 21m.ToString("N2"), x);
                 Assert.Contains("NAKIT: " + 151m.ToString("N2"), x);
+
+                // The last line has ten units and 0.05 is missing to the whole lira: the single unit line takes it.
+                int tenUnits = Belge(1, null, ("Cay", 10m, 20.05m, null));
+                Insert("BelgeDetaylari", "BelgeId", tenUnits, "Aciklama", "Su", "Miktar", 10m, "KdvOran", 10m, "GenelTutar", 49.90m, "DovizTuru", 1);
+                TestEnvironment.Sql("UPDATE Belgeler SET GenelToplam = 69.95 WHERE BelgeId = @b", "@b", tenUnits);
+                Assert.Equal("Basarili 70.0000", WaitTask(form, Task(tenUnits, "Nakit", true)));
             }
         }
 
@@ -114,14 +120,25 @@ namespace QuantumFastSell.Tests
                 Assert.Equal("Basarili 40.0000", WaitTask(form, iade));
 
                 // No payment type: the sale waits for payment on the device until a cancel-only task comes for the belge.
+                // An X report asked meanwhile waits for the task instead of breaking into the sale.
                 Assert.True(Logged(form, 0, "Odeme gorevi basladi. GorevId=" + waiting));
+                WaitSaleOnDevice();
+                form.Controls.OfType<Button>().Single(b => b.Text == "X Raporu").PerformClick();
                 int cancel = Task(waitingBelge, "SadeceIptal", true);
                 Assert.Equal("Hatali ", WaitTask(form, waiting));
                 Assert.True(Logged(form, 0, "Prinono odeme islemi iptal edildi."));
                 Assert.Equal("Basarili ", WaitTask(form, cancel));
+                Assert.True(Logged(form, 0, "X Raporu: Rapor: X basarili."));
+
+                // Cancelled on the device while the service waits for payment: not taken as paid.
+                int deviceCancelled = Task(Belge(1, null, ("Kebap", 10m, 30m, null)));
+                WaitSaleOnDevice();
+                Assert.Equal(Prinono.PrinonoExtError.PrinonoNoError, Prinono.PrinonoExt.CancelSale(1000));
+                Assert.Equal("Hatali ", WaitTask(form, deviceCancelled));
+                Assert.True(Logged(form, 0, "GorevId=" + deviceCancelled + " Prinono odeme tamamlanmadi"));
 
                 string x = DeviceXData();
-                Assert.Contains("FIS SAYISI: 1  IPTAL: 1  IADE: 1 (" + 40m.ToString("N2") + ")", x);
+                Assert.Contains("FIS SAYISI: 1  IPTAL: 2  IADE: 1 (" + 40m.ToString("N2") + ")", x);
                 Assert.Contains("BASIT FATURA NO: F" + invoiceBelge + "  TCKN: 12345678901", File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrinonoGmp3Yazici.txt")));
             }
         }
@@ -279,6 +296,19 @@ namespace QuantumFastSell.Tests
         {
             Assert.True(Logged(form, 0, "GorevId=" + taskId + " "));
             return (string)TestEnvironment.Sql("SELECT CONCAT(CASE WHEN Basarili = 1 THEN 'Basarili' WHEN Hatali = 1 THEN 'Hatali' END, ' ', BasariliTutar) FROM RestaurantOdemeGorevleri WHERE Id = @id", "@id", taskId);
+        }
+
+        // Waits until the service's sale holds its items on the device.
+        private static void WaitSaleOnDevice()
+        {
+            Assert.True(TestEnvironment.WaitUntil(() =>
+            {
+                Prinono.PrinonoEcrSaleState state;
+                var totals = new Prinono.PrinonoEcrSaleTotals();
+                var receipt = new Prinono.PrinonoSaleReceipt();
+                return Prinono.PrinonoExt.SaleState(1000, out state, ref totals, ref receipt) == Prinono.PrinonoExtError.PrinonoNoError &&
+                       state == Prinono.PrinonoEcrSaleState.SaleStarted && totals.amountToPay > 0;
+            }, 30000));
         }
 
         // What the simulated device holds for the open Z period, read with the SDK's own calls.

@@ -28,6 +28,7 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi
 
         private YazarKasaPoslar _aktifPos;
         private int _taskProcessing;
+        private RestaurantOdemeGorevleri _unsavedTask;
 
         public OdemeServisiForm()
         {
@@ -154,12 +155,27 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi
                         if (task == null)
                             return;
 
+                        // Ran on the device before but its result was not saved: save it, never run it on the device again.
+                        var unsaved = _unsavedTask;
+                        if (unsaved != null && unsaved.Id == task.Id)
+                        {
+                            task.Basarili = unsaved.Basarili == true;
+                            task.Hatali = unsaved.Basarili != true;
+                            task.BasariliTutar = unsaved.BasariliTutar;
+                            erp.SaveChanges();
+                            _unsavedTask = null;
+                            Log("Odeme gorevi sonucu kaydedildi. GorevId=" + task.Id);
+                            return;
+                        }
+
                         Log("Odeme gorevi basladi. GorevId=" + task.Id + ", BelgeId=" + task.BelgeId);
+                        _unsavedTask = task;
                         string msg;
                         bool ok = PrinonoOnlineEntegrasyonu.ProcessPaymentTask(task, pos, out msg);
                         task.Basarili = ok;
                         task.Hatali = !ok;
                         erp.SaveChanges();
+                        _unsavedTask = null;
                         Log("Odeme gorevi " + (ok ? "basarili. Tutar=" + task.BasariliTutar : "hatali") + ". GorevId=" + task.Id + " " + msg);
                         if (!ok)
                             _coordinator.MarkConnectionDirty("Odeme gorevi hatali. GorevId=" + task.Id);

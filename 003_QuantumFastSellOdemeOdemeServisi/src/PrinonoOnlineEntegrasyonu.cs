@@ -943,6 +943,8 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
 
         private static bool ExecuteDeviceCommand(YazarKasaPoslar aktifpos, string operationName, Func<Prinono.PrinonoExtError> operation, out string errorMessage)
         {
+            lock (PrinonoSdkSync)
+            {
             errorMessage = string.Empty;
             Log(operationName + " basladi.");
 
@@ -1000,6 +1002,7 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
                 catch { }
 
                 Log(operationName + " bitti.");
+            }
             }
         }
 
@@ -1669,9 +1672,12 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
                     }
                 }
 
+                if (saleResult == Prinono.PrinonoExtError.PrinonoNoError && saleState == Prinono.PrinonoEcrSaleState.SaleCancelled)
+                    return false;
+
                 if (saleResult == Prinono.PrinonoExtError.PrinonoNoError && (invoiceTask == null || !(invoiceTask.Efatura ?? false) || invoiceSaleClosed))
                 {
-                    if (saleState == Prinono.PrinonoEcrSaleState.SaleCancelled || saleState == Prinono.PrinonoEcrSaleState.None)
+                    if (saleState == Prinono.PrinonoEcrSaleState.None)
                     {
                         completedTotals = ReadFinalReceiptTotals(receipt, totals, out cardPayments);
                         LogPaymentTotals("Odeme tamamlandi", completedTotals);
@@ -2193,7 +2199,8 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
             if (remaining <= 0 || remaining >= 1m)
                 return;
 
-            var adjustableItem = details.LastOrDefault(x => x.Quantity > 0 && x.UnitPriceTl > 0);
+            var adjustableItem = details.LastOrDefault(x => x.Quantity > 0 && x.UnitPriceTl > 0 && Math.Round(remaining / x.Quantity, 2, MidpointRounding.AwayFromZero) * x.Quantity == remaining)
+                ?? details.LastOrDefault(x => x.Quantity > 0 && x.UnitPriceTl > 0);
             if (adjustableItem == null)
                 return;
 

@@ -125,7 +125,7 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
                 return;
 
             var pos = _getActivePos();
-            if (pos == null || _lastWakePingOk == true || DateTime.Now < _nextAutoConnectAt)
+            if (pos == null || _lastWakePingOk == true || DateTime.Now < _nextAutoConnectAt || _isTaskProcessing())
                 return;
 
             if (Interlocked.CompareExchange(ref _autoConnectRunning, 1, 0) != 0)
