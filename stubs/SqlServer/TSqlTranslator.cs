@@ -731,7 +731,24 @@ sealed class TSqlSession : IDisposable
         }
     }
 
+    // In a transaction a failed statement undoes only itself, as in SQL Server (PostgreSQL would abort the transaction).
     ResultSet Query(string sql)
+    {
+        if (!InTransaction)
+            return QueryOnce(sql);
+        Command("SAVEPOINT statement");
+        try
+        {
+            return QueryOnce(sql);
+        }
+        catch (PostgresException)
+        {
+            Command("ROLLBACK TO SAVEPOINT statement");
+            throw;
+        }
+    }
+
+    ResultSet QueryOnce(string sql)
     {
         LastSql = sql;
         using var cmd = new NpgsqlCommand(sql, pg);
