@@ -233,7 +233,7 @@ namespace QuantumFastSell.Tests
             try
             {
                 File.Copy(Path.Combine(TestEnvironment.RepoRoot, "stubs", "QuantumFastSell", "bin", "Debug", "net48", "Quantum Fast Sell.exe"),
-                    Path.Combine(run.AppDir, "Quantum Fast Sell.exe"));
+                    Path.Combine(run.AppDir, "Quantum Fast Sell.exe"), true);
                 Assert.True(TestEnvironment.WaitUntil(() => BranoRenTests.StateStatus(adisyonId) == "OPEN", 20000), run.Trace);
                 Device(TestEnvironment.ApiBaseUrl, csn, adisyonId, "pay", ",\"cashAmount\":154");
                 Assert.True(TestEnvironment.WaitUntil(() => HasEvent(adisyonId, "EADISYON_PRINTED"), 20000), run.Trace);
