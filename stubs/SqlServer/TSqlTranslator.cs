@@ -645,8 +645,7 @@ sealed class TSqlSession : IDisposable
         if (first == "UPDATE" && setVars.Count > 0)
         {
             // SET @v = column = expr: @v takes the column's new value (of the last row updated); no result set is sent.
-            for (int k = 0; k < setVars.Count && rs.Rows.Count > 0; k++)
-                Var(setVars[k].Name).Value = Coerce(rs.Rows[^1][k], Var(setVars[k].Name).Type);
+            AssignLastRow(setVars.Select(v => v.Name).ToList(), rs);
             rs.Names = null;
         }
         rs.CurCmd = first switch { "SELECT" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
@@ -719,7 +718,12 @@ sealed class TSqlSession : IDisposable
         {
             t = saved;
         }
-        var rs = Query(sql);
+        AssignLastRow(names, Query(sql));
+    }
+
+    // The variables take the last row's values, in order (unchanged when there is none).
+    void AssignLastRow(List<string> names, ResultSet rs)
+    {
         if (rs.Rows.Count > 0)
         {
             var last = rs.Rows[^1];
