@@ -314,7 +314,7 @@ WHERE CommandId=@CommandId";
                 return false;
             }
 
-            var selectedPacs = ResolveClosingPaymentType(paymentTypes, adisyon.OkcSeriNo, state.DeviceCsn, prinonoPayments);
+            var selectedPaymentType = ResolveClosingPaymentType(paymentTypes, adisyon.OkcSeriNo, state.DeviceCsn, prinonoPayments);
             bool hasCash = cashAmount > 0m;
             bool hasCard = cardAmount > 0m;
             bool hasMoneyTransfer = moneyTransferAmount > 0m;
@@ -342,8 +342,8 @@ WHERE CommandId=@CommandId";
             }
             else
             {
-                odemeTipi = (selectedPacs != null && selectedPacs.OdemeTipi > 0) ? selectedPacs.OdemeTipi : 2;
-                odemeTipiStr = (selectedPacs != null && selectedPacs.OdemeTipi == 1) ? "Nakit" : "Kart";
+                odemeTipi = (selectedPaymentType != null && selectedPaymentType.OdemeTipi > 0) ? selectedPaymentType.OdemeTipi : 2;
+                odemeTipiStr = (selectedPaymentType != null && selectedPaymentType.OdemeTipi == 1) ? "Nakit" : "Kart";
 
                 if (odemeTipi == 1) cashAmount = totalToUse;
                 else cardAmount = totalToUse;
@@ -390,7 +390,7 @@ WHERE CommandId=@CommandId";
                 belge.EAdisyon = true;
             }
 
-            var wasUpdated = UpdateAdisyonForClosing(conn, state, belge, totalToUse, cashAmount, cardAmount, moneyTransferAmount, odemeTipi, odemeTipiStr, kapanisZamani, selectedPacs);
+            var wasUpdated = UpdateAdisyonForClosing(conn, state, belge, totalToUse, cashAmount, cardAmount, moneyTransferAmount, odemeTipi, odemeTipiStr, kapanisZamani, selectedPaymentType);
             if (!wasUpdated)
             {
                 message = "Adisyon zaten kapalı olduğu için tekrar kapatma uygulanmadı.";
@@ -412,13 +412,13 @@ WHERE CommandId=@CommandId";
 
             if (cashAmount > 0m)
             {
-                allSucceeded &= TryCreateNakitPaymentRecords(conn, adisyon, belge, cashAmount, kapanisZamani, selectedPacs, out finalError);
+                allSucceeded &= TryCreateNakitPaymentRecords(conn, adisyon, belge, cashAmount, kapanisZamani, selectedPaymentType, out finalError);
                 if (!allSucceeded) message += "Nakit Kaydı Hatası: " + finalError;
             }
 
             if (cardAmount > 0m)
             {
-                bool kartSucceeded = TryCreateKartPaymentRecordsByAcquirer(conn, adisyon, belge, cardAmount, kapanisZamani, paymentTypes, state.DeviceCsn, prinonoPayments, selectedPacs, out finalError);
+                bool kartSucceeded = TryCreateKartPaymentRecordsByAcquirer(conn, adisyon, belge, cardAmount, kapanisZamani, paymentTypes, state.DeviceCsn, prinonoPayments, selectedPaymentType, out finalError);
                 allSucceeded &= kartSucceeded;
                 if (!kartSucceeded) message += " Kart Kaydı Hatası: " + finalError;
             }
@@ -584,8 +584,8 @@ WHERE CommandId=@CommandId";
             var hasCash = payments != null && payments.Any(x => x != null && ResolveApiPaymentKind(x.Type) == ApiPaymentKind.Cash && x.Amount > 0m);
             if (hasCash)
             {
-                var cashPacs = availableTypes.FirstOrDefault(x => x.OdemeTipi == 1);
-                if (cashPacs != null) return cashPacs;
+                var cashPaymentType = availableTypes.FirstOrDefault(x => x.OdemeTipi == 1);
+                if (cashPaymentType != null) return cashPaymentType;
             }
 
             return baseType ?? availableTypes.FirstOrDefault();

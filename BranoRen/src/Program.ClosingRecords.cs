@@ -179,8 +179,8 @@ WHERE Id=@AdisyonId AND ISNULL(Kapatildi,0)=0";
             BelgeRow mevcutBelge = GetBelge(conn, belgeId);
             if (mevcutBelge == null || adisyon == null) return;
 
-            bool useEAdisyon = ShouldSuppressEAdisyonForOdenmez(conn, adisyon);
-            bool preserveEAdisyon = ShouldPrepareEAdisyon(conn, adisyon, mevcutBelge);
+            bool clearEAdisyonInfo = ShouldSuppressEAdisyonForOdenmez(conn, adisyon);
+            bool useEAdisyon = ShouldPrepareEAdisyon(conn, adisyon, mevcutBelge);
             bool hasBelgeNo = HasColumn(conn, "Belgeler", "BelgeNo");
             string aciklama = BuildPrinonoBelgeAciklama(adisyon, odemeTipiYazi);
             string belgeNoRef = GetBelgeNoReference(adisyon);
@@ -219,8 +219,8 @@ SET
                 cmd.Parameters.AddWithValue("@OdemeTipi", odemeTipi);
                 cmd.Parameters.AddWithValue("@OdemeTipiYazi", odemeTipiYazi);
                 cmd.Parameters.AddWithValue("@Aciklama", aciklama);
-                cmd.Parameters.AddWithValue("@UseEAdisyon", preserveEAdisyon);
-                cmd.Parameters.AddWithValue("@ClearEAdisyonInfo", useEAdisyon);
+                cmd.Parameters.AddWithValue("@UseEAdisyon", useEAdisyon);
+                cmd.Parameters.AddWithValue("@ClearEAdisyonInfo", clearEAdisyonInfo);
                 cmd.Parameters.AddWithValue("@BelgeId", belgeId);
                 if (hasBelgeNo)
                 {
@@ -543,18 +543,18 @@ VALUES
         {
             error = string.Empty;
 
-            List<OrderPaymentApiResponse> safePayments = payments == null
+            List<OrderPaymentApiResponse> cardPayments = payments == null
                 ? new List<OrderPaymentApiResponse>()
                 : payments.Where(p => p != null && p.Amount > 0m && ResolveApiPaymentKind(p.Type) == ApiPaymentKind.Card).ToList();
 
-            if (safePayments.Count == 0)
+            if (cardPayments.Count == 0)
             {
                 return TryCreateKartPaymentRecords(conn, adisyon, belge, totalAmount, closeTime, fallbackPaymentType, out error);
             }
 
             bool success = true;
 
-            foreach (IGrouping<string, OrderPaymentApiResponse> group in safePayments.GroupBy(p => GetKnownBankKey(p.AcquirerName)))
+            foreach (IGrouping<string, OrderPaymentApiResponse> group in cardPayments.GroupBy(p => GetKnownBankKey(p.AcquirerName)))
             {
                 decimal amount = Math.Round(group.Sum(p => p.Amount), 2, MidpointRounding.AwayFromZero);
                 if (amount <= 0m) continue;

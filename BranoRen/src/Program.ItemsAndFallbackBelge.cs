@@ -23,7 +23,7 @@ namespace BranoRen
             string noteSelect = HasColumn(conn, "BelgeDetaylari", "Aciklama")
                 ? "ISNULL(d.Aciklama,'')"
                 : "''";
-            string lineNetSelect = HasColumn(conn, "BelgeDetaylari", "Isk1Tutar")
+            string discountAmountSelect = HasColumn(conn, "BelgeDetaylari", "Isk1Tutar")
                 ? "d.Isk1Tutar"
                 : "NULL";
             string query = @"
@@ -35,7 +35,7 @@ SELECT
     ISNULL(d.Miktar,0),
     d.Isk1,
     d.IskTutari,
-    " + lineNetSelect + @",
+    " + discountAmountSelect + @",
     ISNULL(d.GenelTutar,0),
     " + barkodSelect + @",
     " + unitSelect + @",
@@ -227,22 +227,22 @@ ORDER BY d.Id";
             {
                 decimal vatRate = kv.Key;
                 decimal netBase = kv.Value.NetBase;
-                decimal lineNet;
-                decimal lineKdv;
+                decimal groupNet;
+                decimal groupKdv;
 
                 if (vatRate > 0m)
                 {
-                    lineNet = Math.Round(netBase / (1m + (vatRate / 100m)), 2, MidpointRounding.AwayFromZero);
-                    lineKdv = netBase - lineNet;
+                    groupNet = Math.Round(netBase / (1m + (vatRate / 100m)), 2, MidpointRounding.AwayFromZero);
+                    groupKdv = netBase - groupNet;
                 }
                 else
                 {
-                    lineNet = netBase;
-                    lineKdv = 0m;
+                    groupNet = netBase;
+                    groupKdv = 0m;
                 }
 
-                net += lineNet;
-                kdv += lineKdv;
+                net += groupNet;
+                kdv += groupKdv;
             }
 
             decimal netDrift = gen - (net + kdv);

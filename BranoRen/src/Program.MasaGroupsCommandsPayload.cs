@@ -597,10 +597,10 @@ END", conn))
                 if (item == null || item.Quantity <= 0m) continue;
 
                 decimal vat = item.Vat < 0m ? 0m : item.Vat;
-                decimal unitWithVat = Math.Round(item.UnitPriceKdvHaric * item.Quantity * (1m + (vat / 100m)), 2, MidpointRounding.AwayFromZero);
-                decimal lineTotal = item.LineTotal > 0m ? item.LineTotal : unitWithVat;
+                decimal lineGross = Math.Round(item.UnitPriceKdvHaric * item.Quantity * (1m + (vat / 100m)), 2, MidpointRounding.AwayFromZero);
+                decimal lineTotal = item.LineTotal > 0m ? item.LineTotal : lineGross;
 
-                itemsSubtotal += unitWithVat;
+                itemsSubtotal += lineGross;
                 itemsTotal += lineTotal;
             }
 

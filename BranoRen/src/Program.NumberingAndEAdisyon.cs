@@ -358,8 +358,8 @@ WHERE AdisyonId = @AdisyonId
                 return false;
             }
 
-            string fetchBefore;
-            if (!IsRemoteOrderStillActive(statusPayload.Csn, statusPayload.No, out fetchBefore))
+            string activeStatusBefore;
+            if (!IsRemoteOrderStillActive(statusPayload.Csn, statusPayload.No, out activeStatusBefore))
             {
                 SaveState(conn, adisyon.Id, state != null ? state.BelgeId : statusPayload.SourceBelgeId, statusPayload.No, statusPayload.Csn, true, "CANCELLED", "{\"note\":\"Siparis API disina alindi\"}", null);
                 if (!HasRecentEvent(conn, adisyon.Id, "CANCELLED", 5))
@@ -380,13 +380,13 @@ WHERE AdisyonId = @AdisyonId
                 return false;
             }
 
-            string fetchAfter;
-            if (IsRemoteOrderStillActive(statusPayload.Csn, statusPayload.No, out fetchAfter))
+            string activeStatusAfter;
+            if (IsRemoteOrderStillActive(statusPayload.Csn, statusPayload.No, out activeStatusAfter))
             {
                 SaveState(conn, adisyon.Id, state != null ? state.BelgeId : statusPayload.SourceBelgeId, statusPayload.No, statusPayload.Csn, false, "CANCELLED_ERROR", pushResponse, null);
                 if (!HasRecentEvent(conn, adisyon.Id, "CANCELLED_ERROR", 5))
                 {
-                    InsertEvent(conn, adisyon.Id, "CANCELLED_ERROR", statusPayload.No, statusPayload.Csn, "Siparis API disina alinacak adisyon icin CANCELLED push sonrasinda siparis hala " + fetchAfter + " gorunuyor.");
+                    InsertEvent(conn, adisyon.Id, "CANCELLED_ERROR", statusPayload.No, statusPayload.Csn, "Siparis API disina alinacak adisyon icin CANCELLED push sonrasinda siparis hala " + activeStatusAfter + " gorunuyor.");
                 }
                 return false;
             }

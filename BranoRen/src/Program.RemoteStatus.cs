@@ -424,9 +424,9 @@ namespace BranoRen
             string tableGroup = GetMasaGrubu(conn, adisyon.MasaId);
             string waiterName = GetAdisyonWaiterName(adisyon);
 
-            string webhookTaxOffice;
-            string webhookTaxNumber;
-            GetWebhookTaxInfo(conn, belge.SirketKodu, out webhookTaxOffice, out webhookTaxNumber);
+            string webhookTaxNo;
+            string webhookTaxTitle;
+            GetWebhookTaxInfo(conn, belge.SirketKodu, out webhookTaxNo, out webhookTaxTitle);
 
             InternalUpsertOrderRequest closePayload = BuildPayload(
                 adisyon,
@@ -436,8 +436,8 @@ namespace BranoRen
                 tableName,
                 tableGroup,
                 waiterName,
-                webhookTaxOffice,
-                webhookTaxNumber,
+                webhookTaxNo,
+                webhookTaxTitle,
                 "CLOSED");
             ApplyTrackedDeviceCsn(closePayload, state);
 

@@ -485,9 +485,9 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
                     var masaAdi = GetMasaAdi(conn, adisyon.MasaId);
                     var masaGrubu = GetMasaGrubu(conn, adisyon.MasaId);
                     var waiterName = GetAdisyonWaiterName(adisyon);
-                    string webhookVergiKonsolidasyon;
-                    string webhookOdemeKonsolidasyon;
-                    GetWebhookTaxInfo(conn, openBelge.SirketKodu, out webhookVergiKonsolidasyon, out webhookOdemeKonsolidasyon);
+                    string webhookTaxNo;
+                    string webhookTaxTitle;
+                    GetWebhookTaxInfo(conn, openBelge.SirketKodu, out webhookTaxNo, out webhookTaxTitle);
                     var payload = BuildPayload(
                         adisyon,
                         paymentType,
@@ -496,8 +496,8 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
                         masaAdi,
                         masaGrubu,
                         waiterName,
-                        webhookVergiKonsolidasyon,
-                        webhookOdemeKonsolidasyon,
+                        webhookTaxNo,
+                        webhookTaxTitle,
                         "OPEN");
                     ApplyTrackedDeviceCsn(payload, currentState);
 
@@ -616,13 +616,13 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
                             var response = PushOrderToWebhookApi(canceledPayload);
                             if (IsSyncResponseSuccess(response))
                             {
-                                string cancelFollowupReason;
-                                if (IsRemoteOrderStillActive(canceledPayload.Csn, canceledPayload.No, out cancelFollowupReason))
+                                string cancelRemoteStatus;
+                                if (IsRemoteOrderStillActive(canceledPayload.Csn, canceledPayload.No, out cancelRemoteStatus))
                                 {
                                     SaveState(conn, state.AdisyonId, canceledPayload.SourceBelgeId, canceledPayload.No, canceledPayload.Csn, false, "CLOSED_SYNC_ERROR", response);
                                     if (!HasRecentEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", 5))
                                     {
-                                        InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", canceledPayload.No, canceledPayload.Csn, "CANCELLED push başarılı göründü ama API siparişi hala " + cancelFollowupReason + " dönüyor.");
+                                        InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", canceledPayload.No, canceledPayload.Csn, "CANCELLED push başarılı göründü ama API siparişi hala " + cancelRemoteStatus + " dönüyor.");
                                     }
                                 }
                                 else
@@ -742,9 +742,9 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
                         var closedMasaAdi = GetMasaAdi(conn, adisyon.MasaId);
                         var closedMasaGrubu = GetMasaGrubu(conn, adisyon.MasaId);
                         var closedWaiterName = GetAdisyonWaiterName(adisyon);
-                        string closedWebhookVergiKonsolidasyon;
-                        string closedWebhookOdemeKonsolidasyon;
-                        GetWebhookTaxInfo(conn, belge.SirketKodu, out closedWebhookVergiKonsolidasyon, out closedWebhookOdemeKonsolidasyon);
+                        string closedWebhookTaxNo;
+                        string closedWebhookTaxTitle;
+                        GetWebhookTaxInfo(conn, belge.SirketKodu, out closedWebhookTaxNo, out closedWebhookTaxTitle);
                         var closedPayload = BuildPayload(
                             adisyon,
                             paymentType,
@@ -753,8 +753,8 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
                             closedMasaAdi,
                             closedMasaGrubu,
                             closedWaiterName,
-                            closedWebhookVergiKonsolidasyon,
-                            closedWebhookOdemeKonsolidasyon,
+                            closedWebhookTaxNo,
+                            closedWebhookTaxTitle,
                             "CLOSED");
                         ApplyTrackedDeviceCsn(closedPayload, state);
                         string closedPayloadEligibilityError;
@@ -772,13 +772,13 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
                         if (closedSyncSucceeded)
                         {
                             var responseDeviceCsn = GetResponseDeviceCsn(closedPayload.Csn, closedResponse);
-                            string closedFollowupReason;
-                            if (IsRemoteOrderStillActive(responseDeviceCsn, closedPayload.No, out closedFollowupReason))
+                            string closedRemoteStatus;
+                            if (IsRemoteOrderStillActive(responseDeviceCsn, closedPayload.No, out closedRemoteStatus))
                             {
                                 SaveState(conn, state.AdisyonId, belge.BelgeId, closedPayload.No, responseDeviceCsn, false, "CLOSED_SYNC_ERROR", closedResponse);
                                 if (!HasRecentEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", 5))
                                 {
-                                    InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", closedPayload.No, closedPayload.Csn, "CLOSED push başarılı göründü ama API siparişi hala " + closedFollowupReason + " dönüyor.");
+                                    InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", closedPayload.No, closedPayload.Csn, "CLOSED push başarılı göründü ama API siparişi hala " + closedRemoteStatus + " dönüyor.");
                                 }
                                 continue;
                             }
