@@ -54,53 +54,53 @@ namespace BranoRen
                 if (finalizedCloseRow != null &&
                     (registeredPaidTotal + 0.01m) >= masaTotal)
                 {
-                        foreach (var projected in projectedRows)
+                    foreach (var projected in projectedRows)
+                    {
+                        AdisyonRow adisyon = projected.Adisyon;
+                        if (adisyon == null || adisyon.Kapatildi) continue;
+                        if (projected.State != null && projected.State.IsClosed)
                         {
-                            AdisyonRow adisyon = projected.Adisyon;
-                            if (adisyon == null || adisyon.Kapatildi) continue;
-                            if (projected.State != null && projected.State.IsClosed)
-                            {
-                                continue;
-                            }
-
-                            string closeMessage;
-                            bool processed = false;
-                            if (projected.State != null)
-                            {
-                                processed = TryAutoCloseAdisyon(
-                                    conn,
-                                    projected.State,
-                                    paymentTypes,
-                                    out closeMessage);
-                            }
-                            else
-                            {
-                                closeMessage = "State bulunmadığı için sibling propagate güvenli modda atlandı.";
-                                InsertEvent(
-                                    conn,
-                                    adisyon.Id,
-                                    "MASA_PROPAGATE_MISSING_STATE",
-                                    adisyon.Id,
-                                    finalizedCloseRow.DeviceCsn,
-                                    closeMessage);
-                            }
-
-                            if (processed)
-                            {
-                                InsertEvent(
-                                    conn,
-                                    adisyon.Id,
-                                    "MASA_PROPAGATE_FROM_CLOSED",
-                                    projected.State != null ? projected.State.OrderNo : adisyon.Id,
-                                    projected.State != null ? projected.State.DeviceCsn : finalizedCloseRow.DeviceCsn,
-                                    string.IsNullOrWhiteSpace(closeMessage)
-                                        ? string.Format("Masa {0} kapanan sibling uzerinden propagate edildi.", adisyon.MasaId)
-                                        : closeMessage);
-                            }
+                            continue;
                         }
 
-                        continue;
+                        string closeMessage;
+                        bool processed = false;
+                        if (projected.State != null)
+                        {
+                            processed = TryAutoCloseAdisyon(
+                                conn,
+                                projected.State,
+                                paymentTypes,
+                                out closeMessage);
+                        }
+                        else
+                        {
+                            closeMessage = "State bulunmadığı için sibling propagate güvenli modda atlandı.";
+                            InsertEvent(
+                                conn,
+                                adisyon.Id,
+                                "MASA_PROPAGATE_MISSING_STATE",
+                                adisyon.Id,
+                                finalizedCloseRow.DeviceCsn,
+                                closeMessage);
+                        }
+
+                        if (processed)
+                        {
+                            InsertEvent(
+                                conn,
+                                adisyon.Id,
+                                "MASA_PROPAGATE_FROM_CLOSED",
+                                projected.State != null ? projected.State.OrderNo : adisyon.Id,
+                                projected.State != null ? projected.State.DeviceCsn : finalizedCloseRow.DeviceCsn,
+                                string.IsNullOrWhiteSpace(closeMessage)
+                                    ? string.Format("Masa {0} kapanan sibling uzerinden propagate edildi.", adisyon.MasaId)
+                                    : closeMessage);
+                        }
                     }
+
+                    continue;
+                }
 
                 if ((registeredPaidTotal + 0.01m) < masaTotal) continue;
                 if (eligibleRows.Count != groupRows.Count)

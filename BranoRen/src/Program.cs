@@ -651,139 +651,139 @@ VALUES (0, @EventType, 0, '', @MessageText, GETDATE(), 0)";
                         continue;
                     }
 
-                        var closureBelgeId = adisyon.KapanisBelgeId > 0
-                                             ? adisyon.KapanisBelgeId
-                                             : GetLatestBelgeId(conn, adisyon.Id);
-                        BelgeRow belge = null;
-                        var closureItems = new List<ItemRow>();
-                        if (closureBelgeId > 0)
+                    var closureBelgeId = adisyon.KapanisBelgeId > 0
+                                         ? adisyon.KapanisBelgeId
+                                         : GetLatestBelgeId(conn, adisyon.Id);
+                    BelgeRow belge = null;
+                    var closureItems = new List<ItemRow>();
+                    if (closureBelgeId > 0)
+                    {
+                        belge = GetBelge(conn, closureBelgeId);
+                        if (belge != null)
                         {
-                            belge = GetBelge(conn, closureBelgeId);
-                            if (belge != null)
-                            {
-                                closureItems = GetBelgeItems(conn, closureBelgeId);
-                            }
+                            closureItems = GetBelgeItems(conn, closureBelgeId);
                         }
+                    }
 
+                    if (closureItems.Count == 0)
+                    {
+                        closureItems = GetOpenAdisyonItems(conn, adisyon.Id);
                         if (closureItems.Count == 0)
-                        {
-                            closureItems = GetOpenAdisyonItems(conn, adisyon.Id);
-                            if (closureItems.Count == 0)
-                            {
-                                if (ShouldAutoCancelRemoteOrders())
-                                {
-                                    var cancelPayload = BuildStatusOnlyPayload(conn, state, adisyon, paymentType, "CANCELLED", "Adisyon ödeme alınmadan kapatıldığı için iptal edildi.");
-                                    var response = PushOrderToWebhookApi(cancelPayload);
-                                    if (IsSyncResponseSuccess(response))
-                                    {
-                                        SaveState(conn, state.AdisyonId, cancelPayload.SourceBelgeId, cancelPayload.No, cancelPayload.Csn, true, "CANCELLED", response);
-                                        InsertEvent(conn, state.AdisyonId, "CANCELLED", cancelPayload.No, cancelPayload.Csn, "Adisyon ödeme alınmadan kapatıldığı için sipariş CANCELLED olarak işaretlendi.");
-                                    }
-                                }
-                                else
-                                {
-                                    SaveState(conn, state.AdisyonId, state.BelgeId, state.OrderNo, state.DeviceCsn, false, "CLOSED_SYNC_ERROR", "{\"note\":\"Kalemsiz kapanış; otomatik cancel kapalı\"}");
-                                    if (!HasRecentEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", 5))
-                                    {
-                                        InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", state.OrderNo, state.DeviceCsn, "Adisyon kalemsiz kapandı; uzak sipariş finalize edilemedi.");
-                                    }
-                                }
-                                continue;
-                            }
-
-                            if (belge == null)
-                            {
-                                string fallbackInfo;
-                                int generatedBelgeId;
-                                if (!TryCreateFallbackBelge(conn, adisyon, closureItems, DateTime.Now, out generatedBelgeId, out fallbackInfo))
-                                {
-                                    InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", state.OrderNo, state.DeviceCsn, "Kapanış senkronu için fallback belge oluşturulamadı: " + fallbackInfo);
-                                    continue;
-                                }
-
-                                belge = GetBelge(conn, generatedBelgeId);
-                                if (belge == null)
-                                {
-                                    InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", state.OrderNo, state.DeviceCsn,
-                                        "Kapanış senkronu için oluşturulan fallback belge okunamadı. BelgeId: " + generatedBelgeId.ToString());
-                                    continue;
-                                }
-                            }
-                        }
-                        else
-                        {
-                            SyncBelgeHeaderWithItems(conn, belge.BelgeId, adisyon, closureItems);
-                            belge = GetBelge(conn, belge.BelgeId) ?? belge;
-                        }
-
-                        if (belge == null)
                         {
                             if (ShouldAutoCancelRemoteOrders())
                             {
-                                var cancelPayload = BuildStatusOnlyPayload(conn, state, adisyon, paymentType, "CANCELLED", "Kapanış belgesi bulunamadığı için sipariş iptal edildi.");
+                                var cancelPayload = BuildStatusOnlyPayload(conn, state, adisyon, paymentType, "CANCELLED", "Adisyon ödeme alınmadan kapatıldığı için iptal edildi.");
                                 var response = PushOrderToWebhookApi(cancelPayload);
                                 if (IsSyncResponseSuccess(response))
                                 {
                                     SaveState(conn, state.AdisyonId, cancelPayload.SourceBelgeId, cancelPayload.No, cancelPayload.Csn, true, "CANCELLED", response);
-                                    InsertEvent(conn, state.AdisyonId, "CANCELLED", cancelPayload.No, cancelPayload.Csn, "Kapanış belgesi bulunamadığı için sipariş CANCELLED olarak işaretlendi.");
+                                    InsertEvent(conn, state.AdisyonId, "CANCELLED", cancelPayload.No, cancelPayload.Csn, "Adisyon ödeme alınmadan kapatıldığı için sipariş CANCELLED olarak işaretlendi.");
                                 }
                             }
                             else
                             {
-                                SaveState(conn, state.AdisyonId, state.BelgeId, state.OrderNo, state.DeviceCsn, false, "CLOSED_SYNC_ERROR", "{\"note\":\"Kapanış belgesi yok; otomatik cancel kapalı\"}");
+                                SaveState(conn, state.AdisyonId, state.BelgeId, state.OrderNo, state.DeviceCsn, false, "CLOSED_SYNC_ERROR", "{\"note\":\"Kalemsiz kapanış; otomatik cancel kapalı\"}");
                                 if (!HasRecentEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", 5))
                                 {
-                                    InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", state.OrderNo, state.DeviceCsn, "Kapanış belgesi bulunamadı; uzak sipariş finalize edilemedi.");
+                                    InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", state.OrderNo, state.DeviceCsn, "Adisyon kalemsiz kapandı; uzak sipariş finalize edilemedi.");
                                 }
                             }
                             continue;
                         }
 
-                        var closedMasaAdi = GetMasaAdi(conn, adisyon.MasaId);
-                        var closedMasaGrubu = GetMasaGrubu(conn, adisyon.MasaId);
-                        var closedWaiterName = GetAdisyonWaiterName(adisyon);
-                        string closedWebhookTaxNo;
-                        string closedWebhookTaxTitle;
-                        GetWebhookTaxInfo(conn, belge.SirketKodu, out closedWebhookTaxNo, out closedWebhookTaxTitle);
-                        var closedPayload = BuildPayload(
-                            adisyon,
-                            paymentType,
-                            belge,
-                            closureItems,
-                            closedMasaAdi,
-                            closedMasaGrubu,
-                            closedWaiterName,
-                            closedWebhookTaxNo,
-                            closedWebhookTaxTitle,
-                            "CLOSED");
-                        ApplyTrackedDeviceCsn(closedPayload, state);
-                        string closedPayloadEligibilityError;
-                        if (!IsPayloadEligibleForApiPush(closedPayload, out closedPayloadEligibilityError))
+                        if (belge == null)
                         {
-                            SaveState(conn, state.AdisyonId, belge.BelgeId, closedPayload.No, closedPayload.Csn, false, "CLOSED_SYNC_ERROR", "{\"note\":\"Kapanış push atlandı\"}");
+                            string fallbackInfo;
+                            int generatedBelgeId;
+                            if (!TryCreateFallbackBelge(conn, adisyon, closureItems, DateTime.Now, out generatedBelgeId, out fallbackInfo))
+                            {
+                                InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", state.OrderNo, state.DeviceCsn, "Kapanış senkronu için fallback belge oluşturulamadı: " + fallbackInfo);
+                                continue;
+                            }
+
+                            belge = GetBelge(conn, generatedBelgeId);
+                            if (belge == null)
+                            {
+                                InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", state.OrderNo, state.DeviceCsn,
+                                    "Kapanış senkronu için oluşturulan fallback belge okunamadı. BelgeId: " + generatedBelgeId.ToString());
+                                continue;
+                            }
+                        }
+                    }
+                    else
+                    {
+                        SyncBelgeHeaderWithItems(conn, belge.BelgeId, adisyon, closureItems);
+                        belge = GetBelge(conn, belge.BelgeId) ?? belge;
+                    }
+
+                    if (belge == null)
+                    {
+                        if (ShouldAutoCancelRemoteOrders())
+                        {
+                            var cancelPayload = BuildStatusOnlyPayload(conn, state, adisyon, paymentType, "CANCELLED", "Kapanış belgesi bulunamadığı için sipariş iptal edildi.");
+                            var response = PushOrderToWebhookApi(cancelPayload);
+                            if (IsSyncResponseSuccess(response))
+                            {
+                                SaveState(conn, state.AdisyonId, cancelPayload.SourceBelgeId, cancelPayload.No, cancelPayload.Csn, true, "CANCELLED", response);
+                                InsertEvent(conn, state.AdisyonId, "CANCELLED", cancelPayload.No, cancelPayload.Csn, "Kapanış belgesi bulunamadığı için sipariş CANCELLED olarak işaretlendi.");
+                            }
+                        }
+                        else
+                        {
+                            SaveState(conn, state.AdisyonId, state.BelgeId, state.OrderNo, state.DeviceCsn, false, "CLOSED_SYNC_ERROR", "{\"note\":\"Kapanış belgesi yok; otomatik cancel kapalı\"}");
                             if (!HasRecentEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", 5))
                             {
-                                InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", closedPayload.No, closedPayload.Csn, "Kapanış push atlandı: " + closedPayloadEligibilityError);
+                                InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", state.OrderNo, state.DeviceCsn, "Kapanış belgesi bulunamadı; uzak sipariş finalize edilemedi.");
+                            }
+                        }
+                        continue;
+                    }
+
+                    var closedMasaAdi = GetMasaAdi(conn, adisyon.MasaId);
+                    var closedMasaGrubu = GetMasaGrubu(conn, adisyon.MasaId);
+                    var closedWaiterName = GetAdisyonWaiterName(adisyon);
+                    string closedWebhookTaxNo;
+                    string closedWebhookTaxTitle;
+                    GetWebhookTaxInfo(conn, belge.SirketKodu, out closedWebhookTaxNo, out closedWebhookTaxTitle);
+                    var closedPayload = BuildPayload(
+                        adisyon,
+                        paymentType,
+                        belge,
+                        closureItems,
+                        closedMasaAdi,
+                        closedMasaGrubu,
+                        closedWaiterName,
+                        closedWebhookTaxNo,
+                        closedWebhookTaxTitle,
+                        "CLOSED");
+                    ApplyTrackedDeviceCsn(closedPayload, state);
+                    string closedPayloadEligibilityError;
+                    if (!IsPayloadEligibleForApiPush(closedPayload, out closedPayloadEligibilityError))
+                    {
+                        SaveState(conn, state.AdisyonId, belge.BelgeId, closedPayload.No, closedPayload.Csn, false, "CLOSED_SYNC_ERROR", "{\"note\":\"Kapanış push atlandı\"}");
+                        if (!HasRecentEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", 5))
+                        {
+                            InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", closedPayload.No, closedPayload.Csn, "Kapanış push atlandı: " + closedPayloadEligibilityError);
+                        }
+                        continue;
+                    }
+                    var closedResponse = PushOrderToWebhookApi(closedPayload);
+                    var closedSyncSucceeded = IsSyncResponseSuccess(closedResponse);
+                    if (closedSyncSucceeded)
+                    {
+                        var responseDeviceCsn = GetResponseDeviceCsn(closedPayload.Csn, closedResponse);
+                        string closedRemoteStatus;
+                        if (IsRemoteOrderStillActive(responseDeviceCsn, closedPayload.No, out closedRemoteStatus))
+                        {
+                            SaveState(conn, state.AdisyonId, belge.BelgeId, closedPayload.No, responseDeviceCsn, false, "CLOSED_SYNC_ERROR", closedResponse);
+                            if (!HasRecentEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", 5))
+                            {
+                                InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", closedPayload.No, closedPayload.Csn, "CLOSED push başarılı göründü ama API siparişi hala " + closedRemoteStatus + " dönüyor.");
                             }
                             continue;
                         }
-                        var closedResponse = PushOrderToWebhookApi(closedPayload);
-                        var closedSyncSucceeded = IsSyncResponseSuccess(closedResponse);
-                        if (closedSyncSucceeded)
-                        {
-                            var responseDeviceCsn = GetResponseDeviceCsn(closedPayload.Csn, closedResponse);
-                            string closedRemoteStatus;
-                            if (IsRemoteOrderStillActive(responseDeviceCsn, closedPayload.No, out closedRemoteStatus))
-                            {
-                                SaveState(conn, state.AdisyonId, belge.BelgeId, closedPayload.No, responseDeviceCsn, false, "CLOSED_SYNC_ERROR", closedResponse);
-                                if (!HasRecentEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", 5))
-                                {
-                                    InsertEvent(conn, state.AdisyonId, "CLOSED_SYNC_ERROR", closedPayload.No, closedPayload.Csn, "CLOSED push başarılı göründü ama API siparişi hala " + closedRemoteStatus + " dönüyor.");
-                                }
-                                continue;
-                            }
-                            SaveState(conn, state.AdisyonId, belge.BelgeId, closedPayload.No, responseDeviceCsn, true, "CLOSED", closedResponse);
-                        }
+                        SaveState(conn, state.AdisyonId, belge.BelgeId, closedPayload.No, responseDeviceCsn, true, "CLOSED", closedResponse);
+                    }
                 }
             }
         }
