@@ -69,9 +69,8 @@ namespace BranoRen
                 Items = new List<InternalOrderItemRequest>()
             };
 
-            InternalUpsertOrderRequest normalizedPayload = payload;
-            EnsureStableRestaurantIdentity(normalizedPayload, status);
-            return normalizedPayload;
+            EnsureStableRestaurantIdentity(payload, status);
+            return payload;
         }
 
         private static int GetStableRestaurantOrderIdentity(AdisyonRow adisyon, StateRow state, BelgeRow belge)

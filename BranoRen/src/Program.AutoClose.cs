@@ -551,7 +551,6 @@ WHERE CommandId=@CommandId";
             string deviceCsn,
             IEnumerable<OrderPaymentApiResponse> payments)
         {
-            string bankKey;
             var baseType = ResolvePaymentType(paymentTypes, adisyonOkc)
                            ?? paymentTypes.FirstOrDefault(x => string.Equals(x.OkcSeriNo, deviceCsn, StringComparison.OrdinalIgnoreCase));
             if (paymentTypes == null || paymentTypes.Count == 0) return baseType;
@@ -565,7 +564,7 @@ WHERE CommandId=@CommandId";
             if (availableTypes.Count == 0) return baseType;
 
             var preferredCardPayment = GetPreferredCardPayment(payments);
-            bankKey = GetKnownBankKey(preferredCardPayment != null ? preferredCardPayment.AcquirerName : null);
+            var bankKey = GetKnownBankKey(preferredCardPayment != null ? preferredCardPayment.AcquirerName : null);
             if (!string.IsNullOrWhiteSpace(bankKey))
             {
                 var exactCardMatch = availableTypes.FirstOrDefault(x => IsCardPaymentType(x) && PaymentTypeMatchesBank(x, bankKey));
@@ -642,7 +641,6 @@ WHERE CommandId=@CommandId";
 
             return text.Trim()
                 .ToUpperInvariant()
-                .Replace("İ", "I")
                 .Replace("İ", "I")
                 .Replace("Ş", "S")
                 .Replace("Ğ", "G")

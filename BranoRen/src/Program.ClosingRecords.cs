@@ -174,6 +174,7 @@ WHERE Id=@AdisyonId AND ISNULL(Kapatildi,0)=0";
             message = "Remote CANCELLED oldugu icin yerel acik adisyon otomatik temizlendi.";
             return true;
         }
+
         private static void UpdateBelgeForClosing(SqlConnection conn, int belgeId, int odemeTipi, string odemeTipiYazi, AdisyonRow adisyon, string newNo = null)
         {
             BelgeRow mevcutBelge = GetBelge(conn, belgeId);

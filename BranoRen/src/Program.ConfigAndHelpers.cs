@@ -395,9 +395,8 @@ WHERE AdisyonId=@AdisyonId
 
             try
             {
-                int belgeId;
                 string message;
-                var belge = TryGetOrCreateBelgeForClosing(conn, state, adisyon, out belgeId, out message);
+                var belge = TryGetOrCreateBelgeForClosing(conn, state, adisyon, out _, out message);
                 if (belge == null)
                 {
                     WriteTrace("WRN", "Kapanış çıktıları tamamlanamadı. AdisyonId=" + adisyon.Id + ", " + message);

@@ -126,8 +126,7 @@ VALUES
                     lineTotal = Math.Round(lineTotal, 2, MidpointRounding.AwayFromZero);
                     kdvTutar = Math.Round(kdvTutar, 2, MidpointRounding.AwayFromZero);
                     bool freeLine = lineTotal <= 0 && requestedDiscount > 0;
-                    decimal discountRatio;
-                    discountRatio = 0;
+                    decimal discountRatio = 0;
                     if (freeLine)
                     {
                         discountRatio = 100m;

@@ -411,11 +411,11 @@ END", conn))
 
             return "Backfill çalıştı ancak kapanış belgesi bulunamadı.";
         }
+
         private static InternalUpsertOrderRequest BuildPayload(AdisyonRow adisyon, PaymentType pt, BelgeRow belge, List<ItemRow> kalemler, string masaAdi, string masaGrubu, string waiterName, string taxNo, string taxTitle, string status)
         {
             string csn = !string.IsNullOrWhiteSpace(adisyon.OkcSeriNo) ? adisyon.OkcSeriNo : pt.OkcSeriNo;
             int restaurantIdentity = GetStableRestaurantOrderIdentity(adisyon, null, belge);
-            int no = restaurantIdentity;
             bool isPackageVirmanClose = IsPackageVirmanClose(adisyon, status);
 
             List<InternalOrderItemRequest> items = kalemler.Select(x =>
@@ -522,12 +522,12 @@ END", conn))
 
             InternalUpsertOrderRequest payload = new InternalUpsertOrderRequest
             {
-                Id = default(Guid?),
-                MatchId = default(Guid?),
+                Id = null,
+                MatchId = null,
                 IntegratorAppId = GetIntegratorAppId(),
                 Csn = csn,
                 Name = displayName,
-                No = no,
+                No = restaurantIdentity,
                 CreatedAt = belge.Tarih ?? DateTime.Now,
                 Status = status,
                 TotalAmount = total,

@@ -476,7 +476,7 @@ END";
                 cmd.Parameters.AddWithValue("@AliciUnvani", cariUnvan ?? string.Empty);
                 cmd.Parameters.AddWithValue("@TaxInclusiveAmount", decimal.Round(belge.GenelToplam.GetValueOrDefault(), 2, MidpointRounding.AwayFromZero));
                 cmd.Parameters.AddWithValue("@PayableAmount", decimal.Round(belge.GenelToplam.GetValueOrDefault(), 2, MidpointRounding.AwayFromZero));
-                cmd.Parameters.AddWithValue("@TaxExclusiveAmount", decimal.Round(belge.Net.GetValueOrDefault(System.Math.Max(0m, belge.GenelToplam.GetValueOrDefault() - belge.Kdv.GetValueOrDefault())), 2, MidpointRounding.AwayFromZero));
+                cmd.Parameters.AddWithValue("@TaxExclusiveAmount", decimal.Round(belge.Net.GetValueOrDefault(Math.Max(0m, belge.GenelToplam.GetValueOrDefault() - belge.Kdv.GetValueOrDefault())), 2, MidpointRounding.AwayFromZero));
                 cmd.Parameters.AddWithValue("@SirketKodu", belge.SirketKodu ?? string.Empty);
                 cmd.ExecuteNonQuery();
             }
