@@ -298,12 +298,12 @@ ORDER BY Id";
             if (string.IsNullOrWhiteSpace(token))
                 throw new InvalidOperationException("Bearer token alinamadi.");
 
-            using (var request = CreateHttpClient(token))
+            using (var client = CreateHttpClient(token))
             {
                 var payload = new { integratorAppId = _integratorAppId, maps = items };
                 var json = _serializer.Serialize(payload);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
-                var response = await request.PostAsync(NormalizeBaseUrl(_apiBaseUrl) + "/api/internal/syncPosDeviceMaps", content);
+                var response = await client.PostAsync(NormalizeBaseUrl(_apiBaseUrl) + "/api/internal/syncPosDeviceMaps", content);
                 var body = await response.Content.ReadAsStringAsync();
                 Log("syncPosDeviceMaps => " + (int)response.StatusCode + " " + response.ReasonPhrase);
                 Log(body);
@@ -318,10 +318,10 @@ ORDER BY Id";
         {
             try
             {
-                using (var request = CreateHttpClient(null))
+                using (var client = CreateHttpClient(null))
                 {
                     var url = NormalizeBaseUrl(_apiBaseUrl) + "/api/getOrderStatusCounts?integratorAppId=" + Uri.EscapeDataString(_integratorAppId ?? string.Empty);
-                    var response = await request.GetAsync(url);
+                    var response = await client.GetAsync(url);
                     var body = await response.Content.ReadAsStringAsync();
 
                     if (!response.IsSuccessStatusCode)
