@@ -284,20 +284,20 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
 
             var result = ExecuteDeviceCommand(aktifpos, "Son fis kopyasi", () =>
             {
-                var zResult = Prinono.PrinonoExt.CurrentZ(CommandTimeoutMs, out currentZ);
-                Log("Son fis kopyasi CurrentZ sonucu: " + zResult + ", ZNo=" + currentZ);
-                if (zResult != Prinono.PrinonoExtError.PrinonoNoError)
+                var stepResult = Prinono.PrinonoExt.CurrentZ(CommandTimeoutMs, out currentZ);
+                Log("Son fis kopyasi CurrentZ sonucu: " + stepResult + ", ZNo=" + currentZ);
+                if (stepResult != Prinono.PrinonoExtError.PrinonoNoError)
                 {
-                    detailMessage = "Z numarasi okunamadi: " + zResult;
-                    return zResult;
+                    detailMessage = "Z numarasi okunamadi: " + stepResult;
+                    return stepResult;
                 }
 
-                zResult = (Prinono.PrinonoExtError)inposext_current_slip_no(CommandTimeoutMs, out slipNo);
-                Log("Son fis kopyasi CurrentSlipNo sonucu: " + zResult + ", SlipNo=" + slipNo);
-                if (zResult != Prinono.PrinonoExtError.PrinonoNoError)
+                stepResult = (Prinono.PrinonoExtError)inposext_current_slip_no(CommandTimeoutMs, out slipNo);
+                Log("Son fis kopyasi CurrentSlipNo sonucu: " + stepResult + ", SlipNo=" + slipNo);
+                if (stepResult != Prinono.PrinonoExtError.PrinonoNoError)
                 {
-                    detailMessage = "Son slip/fiş numarasi okunamadi: " + zResult;
-                    return zResult;
+                    detailMessage = "Son slip/fiş numarasi okunamadi: " + stepResult;
+                    return stepResult;
                 }
 
                 if (currentZ == 0 || slipNo == 0)
@@ -309,13 +309,13 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
 
                 TryResolveEruNo(currentZ, slipNo, out eruNo);
 
-                zResult = Prinono.PrinonoExt.PrintERUCopy(60000, eruNo, currentZ, slipNo);
-                Log("Son fis kopyasi PrintERUCopy sonucu: " + zResult + ", ERUNo=" + eruNo + ", ZNo=" + currentZ + ", SlipNo=" + slipNo);
-                if (zResult != Prinono.PrinonoExtError.PrinonoNoError)
+                stepResult = Prinono.PrinonoExt.PrintERUCopy(60000, eruNo, currentZ, slipNo);
+                Log("Son fis kopyasi PrintERUCopy sonucu: " + stepResult + ", ERUNo=" + eruNo + ", ZNo=" + currentZ + ", SlipNo=" + slipNo);
+                if (stepResult != Prinono.PrinonoExtError.PrinonoNoError)
                 {
-                    detailMessage = "Son fis kopyasi basma hatasi: " + zResult + " (ERU=" + eruNo + ", Z=" + currentZ + ", Slip=" + slipNo + ")";
+                    detailMessage = "Son fis kopyasi basma hatasi: " + stepResult + " (ERU=" + eruNo + ", Z=" + currentZ + ", Slip=" + slipNo + ")";
                 }
-                return zResult;
+                return stepResult;
             }, out errorMessage);
 
             if (result)
@@ -865,9 +865,9 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
                 try
                 {
                     Prinono.PrinonoEcrSaleState saleState;
-                    var local = new Prinono.PrinonoEcrSaleTotals();
+                    var totals = new Prinono.PrinonoEcrSaleTotals();
                     var receipt = new Prinono.PrinonoSaleReceipt();
-                    var saleStateResult = Prinono.PrinonoExt.SaleState(5000, out saleState, ref local, ref receipt);
+                    var saleStateResult = Prinono.PrinonoExt.SaleState(5000, out saleState, ref totals, ref receipt);
                     if (saleStateResult == Prinono.PrinonoExtError.PrinonoNoError)
                     {
                         if (saleState == Prinono.PrinonoEcrSaleState.None || saleState == Prinono.PrinonoEcrSaleState.SaleCancelled)
@@ -1189,9 +1189,9 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
         private static Prinono.PrinonoExtError EnsureSaleStarted(bool invoiceSale)
         {
             Prinono.PrinonoEcrSaleState saleState;
-            var local = new Prinono.PrinonoEcrSaleTotals();
+            var totals = new Prinono.PrinonoEcrSaleTotals();
             var receipt = new Prinono.PrinonoSaleReceipt();
-            var saleStateResult = Prinono.PrinonoExt.SaleState(CommandTimeoutMs, out saleState, ref local, ref receipt);
+            var saleStateResult = Prinono.PrinonoExt.SaleState(CommandTimeoutMs, out saleState, ref totals, ref receipt);
             if (saleStateResult == Prinono.PrinonoExtError.PrinonoNoError &&
                 saleState != Prinono.PrinonoEcrSaleState.None &&
                 saleState != Prinono.PrinonoEcrSaleState.SaleCancelled)
@@ -1206,9 +1206,9 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
         private static Prinono.PrinonoExtError EnsureNoActiveSaleBeforeNewTask()
         {
             Prinono.PrinonoEcrSaleState saleState;
-            var local = new Prinono.PrinonoEcrSaleTotals();
+            var totals = new Prinono.PrinonoEcrSaleTotals();
             var receipt = new Prinono.PrinonoSaleReceipt();
-            var saleStateResult = Prinono.PrinonoExt.SaleState(CommandTimeoutMs, out saleState, ref local, ref receipt);
+            var saleStateResult = Prinono.PrinonoExt.SaleState(CommandTimeoutMs, out saleState, ref totals, ref receipt);
 
             if (saleStateResult == Prinono.PrinonoExtError.PrinonoInvalidOperationError)
             {
@@ -1234,9 +1234,9 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
             for (int i = 0; i < 8; i++)
             {
                 Thread.Sleep(250);
-                local = new Prinono.PrinonoEcrSaleTotals();
+                totals = new Prinono.PrinonoEcrSaleTotals();
                 receipt = new Prinono.PrinonoSaleReceipt();
-                saleStateResult = Prinono.PrinonoExt.SaleState(CommandTimeoutMs, out saleState, ref local, ref receipt);
+                saleStateResult = Prinono.PrinonoExt.SaleState(CommandTimeoutMs, out saleState, ref totals, ref receipt);
                 if (saleStateResult == Prinono.PrinonoExtError.PrinonoInvalidOperationError)
                 {
                     Log("Aktif satis temizleme: polling SaleState PrinonoInvalidOperationError, temiz kabul edildi.");
@@ -1845,8 +1845,8 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
 
         private static Prinono.InvoiceType ResolveInvoiceType(RestaurantOdemeGorevleri task)
         {
-            int kayitTipi = task != null && task.FaturaTipi.HasValue ? task.FaturaTipi.Value : 1;
-            switch (kayitTipi)
+            int faturaTipi = task != null && task.FaturaTipi.HasValue ? task.FaturaTipi.Value : 1;
+            switch (faturaTipi)
             {
                 case 0:
                     return Prinono.InvoiceType.Ekort;
@@ -2007,18 +2007,18 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
                 dovizKuru = 1;
 
             decimal dovizTutar = dovizTuru > 1 ? Math.Round(amountTl / dovizKuru, 2, MidpointRounding.AwayFromZero) : Math.Round(amountTl, 2, MidpointRounding.AwayFromZero);
-            var posKodu = ResolveRetailPaymentType(erp, odemeTipi, dovizTuru, ambarKodu, bankHint);
+            var perakendeOdemeTipi = ResolveRetailPaymentType(erp, odemeTipi, dovizTuru, ambarKodu, bankHint);
 
-            string odemeTakipAdi = posKodu != null && !string.IsNullOrWhiteSpace(posKodu.Aciklama)
-                ? posKodu.Aciklama
+            string odemeTipiYazi = perakendeOdemeTipi != null && !string.IsNullOrWhiteSpace(perakendeOdemeTipi.Aciklama)
+                ? perakendeOdemeTipi.Aciklama
                 : odemeTipi == 1 ? "NAKIT" : "BANKA/KART";
-            string kasaKodu = posKodu != null ? posKodu.KasaKodu ?? string.Empty : string.Empty;
-            string cariPosKodu = posKodu != null ? posKodu.PosKodu ?? string.Empty : string.Empty;
+            string kasaKodu = perakendeOdemeTipi != null ? perakendeOdemeTipi.KasaKodu ?? string.Empty : string.Empty;
+            string cariPosKodu = perakendeOdemeTipi != null ? perakendeOdemeTipi.PosKodu ?? string.Empty : string.Empty;
 
             erp.BelgeParcaliTahsilatlari.Add(new BelgeParcaliTahsilatlari
             {
                 OdemeTipi = odemeTipi,
-                OdemeTipiYazi = odemeTakipAdi,
+                OdemeTipiYazi = odemeTipiYazi,
                 SirketKodu = belge.SirketKodu,
                 BelgeId = belge.BelgeId,
                 DovizKuru = dovizKuru,
@@ -2032,7 +2032,7 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
             Log("Odeme tipi eslendi. OdemeTipi=" + odemeTipi + ", DovizTuru=" + dovizTuru + ", AmbarKodu=" + (ambarKodu ?? string.Empty) +
                 ", AcquirerId=" + (acquirerId.HasValue ? acquirerId.Value.ToString() : string.Empty) +
                 ", BankaHint=" + (bankHint ?? string.Empty) +
-                ", Aciklama=" + odemeTakipAdi + ", KasaKodu=" + kasaKodu + ", PosKodu=" + cariPosKodu +
+                ", Aciklama=" + odemeTipiYazi + ", KasaKodu=" + kasaKodu + ", PosKodu=" + cariPosKodu +
                 ", Tutar=" + dovizTutar.ToString("N2") + " " + dovizYazi);
         }
 
