@@ -634,7 +634,7 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
                 try
                 {
                     Prinono.PrinonoEcrState state;
-                    var result = Prinono.PrinonoExt.EcrState(5000, out state);
+                    var result = Prinono.PrinonoExt.EcrState(CommandTimeoutMs, out state);
                     Log("Iade/gider pusulasi durum deneme=" + (i + 1) + ", Sonuc=" + result + ", State=" + state);
                     if (result == Prinono.PrinonoExtError.PrinonoNoError && state == Prinono.PrinonoEcrState.MainMenu)
                         return true;
@@ -808,10 +808,9 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
                 if (adjustmentPerUnit == 0)
                     continue;
 
-                decimal oldUnitPrice = oldLineTotal;
                 item.UnitPriceTl = Math.Round(Math.Max(0.01m, item.UnitPriceTl + adjustmentPerUnit), 2, MidpointRounding.AwayFromZero);
                 decimal newLineTotal = Math.Round(item.UnitPriceTl * item.Quantity, 2, MidpointRounding.AwayFromZero);
-                remaining = Math.Round(remaining - (newLineTotal - oldUnitPrice), 2, MidpointRounding.AwayFromZero);
+                remaining = Math.Round(remaining - (newLineTotal - oldLineTotal), 2, MidpointRounding.AwayFromZero);
             }
 
             decimal totalAfterAdjust = Math.Round(details.Sum(x => x.UnitPriceTl * x.Quantity), 2, MidpointRounding.AwayFromZero);
@@ -867,7 +866,7 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
                     Prinono.PrinonoEcrSaleState saleState;
                     var totals = new Prinono.PrinonoEcrSaleTotals();
                     var receipt = new Prinono.PrinonoSaleReceipt();
-                    var saleStateResult = Prinono.PrinonoExt.SaleState(5000, out saleState, ref totals, ref receipt);
+                    var saleStateResult = Prinono.PrinonoExt.SaleState(CommandTimeoutMs, out saleState, ref totals, ref receipt);
                     if (saleStateResult == Prinono.PrinonoExtError.PrinonoNoError)
                     {
                         if (saleState == Prinono.PrinonoEcrSaleState.None || saleState == Prinono.PrinonoEcrSaleState.SaleCancelled)
@@ -887,7 +886,7 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
                 try
                 {
                     Prinono.PrinonoEcrState ecrState;
-                    var ecrResult = Prinono.PrinonoExt.EcrState(5000, out ecrState);
+                    var ecrResult = Prinono.PrinonoExt.EcrState(CommandTimeoutMs, out ecrState);
                     if (ecrResult == Prinono.PrinonoExtError.PrinonoNoError && ecrState == Prinono.PrinonoEcrState.MainMenu)
                     {
                         Log("Iptal durum onayi: EcrState=MainMenu, deneme=" + (i + 1));
@@ -1530,7 +1529,7 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
             if (detay == null || detay.DovizTuru == null || detay.DovizTuru <= 1)
                 return string.Empty;
 
-            string currencyText = ResolveReceiptCurrencyText((int)detay.DovizTuru.Value);
+            string currencyText = ResolveReceiptCurrencyText(detay.DovizTuru.Value);
             decimal foreignGrossTotal = detay.DovizGenelTutar ?? 0;
             if (foreignGrossTotal <= 0)
                 return currencyText;
@@ -1579,7 +1578,6 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
             value = (value ?? string.Empty).Trim().ToUpperInvariant();
             return value
                 .Replace('İ', 'I')
-                .Replace('I', 'I')
                 .Replace('Ş', 'S')
                 .Replace('Ğ', 'G')
                 .Replace('Ü', 'U')
