@@ -57,75 +57,75 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
         {
             lock (PrinonoSdkSync)
             {
-            errorMessage = string.Empty;
-            Log("Baglanti testi basladi.");
+                errorMessage = string.Empty;
+                Log("Baglanti testi basladi.");
 
-            if (!ValidateSdkFiles(out errorMessage))
-            {
-                Log("SDK dosya kontrolu basarisiz: " + errorMessage);
-                return false;
-            }
-
-            if (aktifpos == null)
-            {
-                errorMessage = "Aktif POS bulunamadi.";
-                Log(errorMessage);
-                return false;
-            }
-
-            string deviceSerial = ResolvePrinonoCsn(aktifpos);
-            if (string.IsNullOrWhiteSpace(deviceSerial) || deviceSerial.Trim().Length != 12)
-            {
-                errorMessage = "Prinono cihaz seri/CSN 12 karakter olmali. Mevcut: " + (deviceSerial ?? string.Empty);
-                Log(errorMessage);
-                return false;
-            }
-
-            string listenIp = ResolveListenIp(aktifpos);
-            ushort listenPort = ResolveListenPort(aktifpos);
-            uint applicationNo = ResolveApplicationNo();
-
-            try
-            {
-                Log("Initialize deneniyor. PosId=" + aktifpos.Id + ", KasaKodu=" + aktifpos.KasaKodu + ", UygulamaNo=" + applicationNo + ", CSN=" + deviceSerial + ", UygulamaIP=" + listenIp + ", Port=" + listenPort);
-                var result = InitializeDevice(deviceSerial, listenIp, listenPort);
-                Log("Initialize sonucu: " + result);
-
-                if (result != Prinono.PrinonoExtError.PrinonoNoError)
+                if (!ValidateSdkFiles(out errorMessage))
                 {
-                    errorMessage = "Prinono initialize hatasi: " + result;
+                    Log("SDK dosya kontrolu basarisiz: " + errorMessage);
                     return false;
                 }
 
-                Prinono.PrinonoEcrState state;
-                result = Prinono.PrinonoExt.EcrState(CommandTimeoutMs, out state);
-                Log("EcrState sonucu: " + result + ", State=" + state);
-
-                if (result != Prinono.PrinonoExtError.PrinonoNoError)
+                if (aktifpos == null)
                 {
-                    errorMessage = "Prinono cihaz durum sorgu hatasi: " + result;
+                    errorMessage = "Aktif POS bulunamadi.";
+                    Log(errorMessage);
                     return false;
                 }
 
-                errorMessage = "Prinono baglanti basarili. Cihaz durumu: " + state;
-                Log(errorMessage);
+                string deviceSerial = ResolvePrinonoCsn(aktifpos);
+                if (string.IsNullOrWhiteSpace(deviceSerial) || deviceSerial.Trim().Length != 12)
+                {
+                    errorMessage = "Prinono cihaz seri/CSN 12 karakter olmali. Mevcut: " + (deviceSerial ?? string.Empty);
+                    Log(errorMessage);
+                    return false;
+                }
 
-                return true;
-            }
-            catch (Exception ex)
-            {
-                errorMessage = "Prinono baglanti testi hatasi: " + ex.Message;
-                Log(errorMessage + Environment.NewLine + ex);
-                return false;
-            }
-            finally
-            {
-                try { Prinono.PrinonoExt.Close(); }
-                catch { }
+                string listenIp = ResolveListenIp(aktifpos);
+                ushort listenPort = ResolveListenPort(aktifpos);
+                uint applicationNo = ResolveApplicationNo();
 
-                Thread.Sleep(1200);
-                Log("Baglanti testi bitti.");
-            }
+                try
+                {
+                    Log("Initialize deneniyor. PosId=" + aktifpos.Id + ", KasaKodu=" + aktifpos.KasaKodu + ", UygulamaNo=" + applicationNo + ", CSN=" + deviceSerial + ", UygulamaIP=" + listenIp + ", Port=" + listenPort);
+                    var result = InitializeDevice(deviceSerial, listenIp, listenPort);
+                    Log("Initialize sonucu: " + result);
+
+                    if (result != Prinono.PrinonoExtError.PrinonoNoError)
+                    {
+                        errorMessage = "Prinono initialize hatasi: " + result;
+                        return false;
+                    }
+
+                    Prinono.PrinonoEcrState state;
+                    result = Prinono.PrinonoExt.EcrState(CommandTimeoutMs, out state);
+                    Log("EcrState sonucu: " + result + ", State=" + state);
+
+                    if (result != Prinono.PrinonoExtError.PrinonoNoError)
+                    {
+                        errorMessage = "Prinono cihaz durum sorgu hatasi: " + result;
+                        return false;
+                    }
+
+                    errorMessage = "Prinono baglanti basarili. Cihaz durumu: " + state;
+                    Log(errorMessage);
+
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    errorMessage = "Prinono baglanti testi hatasi: " + ex.Message;
+                    Log(errorMessage + Environment.NewLine + ex);
+                    return false;
+                }
+                finally
+                {
+                    try { Prinono.PrinonoExt.Close(); }
+                    catch { }
+
+                    Thread.Sleep(1200);
+                    Log("Baglanti testi bitti.");
+                }
             }
         }
 
@@ -277,53 +277,53 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
         {
             lock (PrinonoSdkSync)
             {
-            uint currentZ = 0;
-            uint slipNo = 0;
-            uint eruNo = 0;
-            string detailMessage = string.Empty;
+                uint currentZ = 0;
+                uint slipNo = 0;
+                uint eruNo = 0;
+                string detailMessage = string.Empty;
 
-            var result = ExecuteDeviceCommand(aktifpos, "Son fis kopyasi", () =>
-            {
-                var stepResult = Prinono.PrinonoExt.CurrentZ(CommandTimeoutMs, out currentZ);
-                Log("Son fis kopyasi CurrentZ sonucu: " + stepResult + ", ZNo=" + currentZ);
-                if (stepResult != Prinono.PrinonoExtError.PrinonoNoError)
+                var result = ExecuteDeviceCommand(aktifpos, "Son fis kopyasi", () =>
                 {
-                    detailMessage = "Z numarasi okunamadi: " + stepResult;
+                    var stepResult = Prinono.PrinonoExt.CurrentZ(CommandTimeoutMs, out currentZ);
+                    Log("Son fis kopyasi CurrentZ sonucu: " + stepResult + ", ZNo=" + currentZ);
+                    if (stepResult != Prinono.PrinonoExtError.PrinonoNoError)
+                    {
+                        detailMessage = "Z numarasi okunamadi: " + stepResult;
+                        return stepResult;
+                    }
+
+                    stepResult = (Prinono.PrinonoExtError)inposext_current_slip_no(CommandTimeoutMs, out slipNo);
+                    Log("Son fis kopyasi CurrentSlipNo sonucu: " + stepResult + ", SlipNo=" + slipNo);
+                    if (stepResult != Prinono.PrinonoExtError.PrinonoNoError)
+                    {
+                        detailMessage = "Son slip/fiş numarasi okunamadi: " + stepResult;
+                        return stepResult;
+                    }
+
+                    if (currentZ == 0 || slipNo == 0)
+                    {
+                        detailMessage = "Son belge kopyasi icin Z/fiş numarasi bulunamadi. Z raporundan hemen sonra cihaz son slip no 0 dondurebilir.";
+                        Log(detailMessage);
+                        return Prinono.PrinonoExtError.PrinonoInvalidParameterError;
+                    }
+
+                    TryResolveEruNo(currentZ, slipNo, out eruNo);
+
+                    stepResult = Prinono.PrinonoExt.PrintERUCopy(60000, eruNo, currentZ, slipNo);
+                    Log("Son fis kopyasi PrintERUCopy sonucu: " + stepResult + ", ERUNo=" + eruNo + ", ZNo=" + currentZ + ", SlipNo=" + slipNo);
+                    if (stepResult != Prinono.PrinonoExtError.PrinonoNoError)
+                    {
+                        detailMessage = "Son fis kopyasi basma hatasi: " + stepResult + " (ERU=" + eruNo + ", Z=" + currentZ + ", Slip=" + slipNo + ")";
+                    }
                     return stepResult;
-                }
+                }, out errorMessage);
 
-                stepResult = (Prinono.PrinonoExtError)inposext_current_slip_no(CommandTimeoutMs, out slipNo);
-                Log("Son fis kopyasi CurrentSlipNo sonucu: " + stepResult + ", SlipNo=" + slipNo);
-                if (stepResult != Prinono.PrinonoExtError.PrinonoNoError)
-                {
-                    detailMessage = "Son slip/fiş numarasi okunamadi: " + stepResult;
-                    return stepResult;
-                }
+                if (result)
+                    errorMessage = "Son fis kopyasi basildi. ERU=" + eruNo + ", Z=" + currentZ + ", Slip=" + slipNo;
+                else if (!string.IsNullOrWhiteSpace(detailMessage))
+                    errorMessage = detailMessage;
 
-                if (currentZ == 0 || slipNo == 0)
-                {
-                    detailMessage = "Son belge kopyasi icin Z/fiş numarasi bulunamadi. Z raporundan hemen sonra cihaz son slip no 0 dondurebilir.";
-                    Log(detailMessage);
-                    return Prinono.PrinonoExtError.PrinonoInvalidParameterError;
-                }
-
-                TryResolveEruNo(currentZ, slipNo, out eruNo);
-
-                stepResult = Prinono.PrinonoExt.PrintERUCopy(60000, eruNo, currentZ, slipNo);
-                Log("Son fis kopyasi PrintERUCopy sonucu: " + stepResult + ", ERUNo=" + eruNo + ", ZNo=" + currentZ + ", SlipNo=" + slipNo);
-                if (stepResult != Prinono.PrinonoExtError.PrinonoNoError)
-                {
-                    detailMessage = "Son fis kopyasi basma hatasi: " + stepResult + " (ERU=" + eruNo + ", Z=" + currentZ + ", Slip=" + slipNo + ")";
-                }
-                return stepResult;
-            }, out errorMessage);
-
-            if (result)
-                errorMessage = "Son fis kopyasi basildi. ERU=" + eruNo + ", Z=" + currentZ + ", Slip=" + slipNo;
-            else if (!string.IsNullOrWhiteSpace(detailMessage))
-                errorMessage = detailMessage;
-
-            return result;
+                return result;
             }
         }
 
@@ -331,208 +331,208 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
         {
             lock (PrinonoSdkSync)
             {
-            errorMessage = string.Empty;
-            Log("Odeme gorevi basladi. GorevId=" + (task == null ? "null" : task.Id.ToString()));
-            var totalStart = DateTime.Now;
+                errorMessage = string.Empty;
+                Log("Odeme gorevi basladi. GorevId=" + (task == null ? "null" : task.Id.ToString()));
+                var totalStart = DateTime.Now;
 
-            if (task == null)
-            {
-                errorMessage = "Odeme gorevi bos.";
-                Log(errorMessage);
-                return false;
-            }
-
-            if (!ValidateSdkFiles(out errorMessage))
-            {
-                Log("SDK dosya kontrolu basarisiz: " + errorMessage);
-                return false;
-            }
-
-            if (aktifpos == null)
-            {
-                errorMessage = "Aktif POS bulunamadi.";
-                Log(errorMessage);
-                return false;
-            }
-
-            string deviceSerial = ResolvePrinonoCsn(aktifpos);
-            if (string.IsNullOrWhiteSpace(deviceSerial) || deviceSerial.Trim().Length != 12)
-            {
-                errorMessage = "Prinono cihaz seri/CSN 12 karakter olmali. Mevcut: " + (deviceSerial ?? string.Empty);
-                Log(errorMessage);
-                return false;
-            }
-
-            string listenIp = ResolveListenIp(aktifpos);
-            ushort listenPort = ResolveListenPort(aktifpos);
-
-            decimal totalAmountTl = 0;
-            var details = new List<ReceiptLine>();
-            Log("Odeme gorevi parametreleri. GorevId=" + task.Id + ", PosId=" + aktifpos.Id + ", UygulamaNo=" + ResolveApplicationNo() + ", CSN=" + deviceSerial + ", UygulamaIP=" + listenIp + ", Port=" + listenPort);
-
-            try
-            {
-                LogTaskStep(task, "01", "Initialize basliyor");
-                var initializeResult = InitializeDevice(deviceSerial, listenIp, listenPort);
-                Log("Initialize sonucu: " + initializeResult);
-
-                if (initializeResult != Prinono.PrinonoExtError.PrinonoNoError)
+                if (task == null)
                 {
-                    errorMessage = "Prinono initialize hatasi: " + initializeResult;
+                    errorMessage = "Odeme gorevi bos.";
                     Log(errorMessage);
                     return false;
                 }
-                LogTaskStep(task, "01", "Initialize tamam");
 
-                LogTaskStep(task, "02", "Satis hazirlik kontrolu basliyor");
-                var readyResult = EnsureReadyForSale();
-                Log("Satis hazirlik sonucu: " + readyResult);
-                if (readyResult != Prinono.PrinonoExtError.PrinonoNoError)
+                if (!ValidateSdkFiles(out errorMessage))
                 {
-                    if (!(task.SadeceIptal ?? false))
+                    Log("SDK dosya kontrolu basarisiz: " + errorMessage);
+                    return false;
+                }
+
+                if (aktifpos == null)
+                {
+                    errorMessage = "Aktif POS bulunamadi.";
+                    Log(errorMessage);
+                    return false;
+                }
+
+                string deviceSerial = ResolvePrinonoCsn(aktifpos);
+                if (string.IsNullOrWhiteSpace(deviceSerial) || deviceSerial.Trim().Length != 12)
+                {
+                    errorMessage = "Prinono cihaz seri/CSN 12 karakter olmali. Mevcut: " + (deviceSerial ?? string.Empty);
+                    Log(errorMessage);
+                    return false;
+                }
+
+                string listenIp = ResolveListenIp(aktifpos);
+                ushort listenPort = ResolveListenPort(aktifpos);
+
+                decimal totalAmountTl = 0;
+                var details = new List<ReceiptLine>();
+                Log("Odeme gorevi parametreleri. GorevId=" + task.Id + ", PosId=" + aktifpos.Id + ", UygulamaNo=" + ResolveApplicationNo() + ", CSN=" + deviceSerial + ", UygulamaIP=" + listenIp + ", Port=" + listenPort);
+
+                try
+                {
+                    LogTaskStep(task, "01", "Initialize basliyor");
+                    var initializeResult = InitializeDevice(deviceSerial, listenIp, listenPort);
+                    Log("Initialize sonucu: " + initializeResult);
+
+                    if (initializeResult != Prinono.PrinonoExtError.PrinonoNoError)
                     {
-                        errorMessage = "Prinono cihaz durumu satisa uygun degil: " + readyResult;
+                        errorMessage = "Prinono initialize hatasi: " + initializeResult;
                         Log(errorMessage);
                         return false;
                     }
-                }
-                LogTaskStep(task, "02", "Satis hazirlik kontrolu tamam");
+                    LogTaskStep(task, "01", "Initialize tamam");
 
-                if (task.SadeceIptal ?? false)
-                {
-                    return CancelActiveSale(out errorMessage);
-                }
-
-                LogTaskStep(task, "03", "Aktif satis temizleme basliyor");
-                var preSaleCleanupResult = EnsureNoActiveSaleBeforeNewTask();
-                if (preSaleCleanupResult == Prinono.PrinonoExtError.PrinonoInvalidOperationError)
-                {
-                    Log("Aktif satis temizleme sonucu PrinonoInvalidOperationError. Aktif satis yok kabul edilerek devam ediliyor.");
-                    preSaleCleanupResult = Prinono.PrinonoExtError.PrinonoNoError;
-                }
-                if (preSaleCleanupResult == Prinono.PrinonoExtError.PrinonoConnectionError)
-                {
-                    Log("Aktif satis temizleme sonucu PrinonoConnectionError. Temizleme adimi atlanip satis akisina devam ediliyor.");
-                    preSaleCleanupResult = Prinono.PrinonoExtError.PrinonoNoError;
-                }
-                if (preSaleCleanupResult != Prinono.PrinonoExtError.PrinonoNoError)
-                {
-                    errorMessage = "Aktif satis temizleme hatasi: " + preSaleCleanupResult;
-                    Log(errorMessage);
-                    return false;
-                }
-                LogTaskStep(task, "03", "Aktif satis temizleme tamam");
-
-                LogTaskStep(task, "04", "Belge yukleme basliyor");
-                if (!LoadReceiptData(task, out totalAmountTl, out details, out errorMessage))
-                {
-                    Log("Fis/veri yukleme basarisiz: " + errorMessage);
-                    return false;
-                }
-                LogTaskStep(task, "04", "Belge yukleme tamam. ToplamTL=" + totalAmountTl.ToString("N2"));
-
-                if (totalAmountTl <= 0)
-                {
-                    errorMessage = "Belge tutari sifir veya gecersiz.";
-                    Log(errorMessage);
-                    return false;
-                }
-
-                Log("Belge tutari: " + totalAmountTl.ToString("N2") + ", Kalem sayisi: " + (details == null ? 0 : details.Count));
-
-                if (IsRetailReturnTask(task))
-                    return ProcessReturnedItemsSlip(task, details, totalAmountTl, out errorMessage);
-
-                bool invoiceSale = task.Efatura ?? false;
-                if (invoiceSale && !ValidateInvoiceTask(task, out errorMessage))
-                {
-                    Log(errorMessage);
-                    return false;
-                }
-
-                LogTaskStep(task, "05", invoiceSale ? "Faturali satis baslatma basliyor" : "Satis baslatma basliyor");
-                var saleStartResult = EnsureSaleStarted(invoiceSale);
-                Log("Satis baslatma sonucu: " + saleStartResult);
-                if (saleStartResult != Prinono.PrinonoExtError.PrinonoNoError)
-                {
-                    errorMessage = "Prinono satis baslatma hatasi: " + saleStartResult;
-                    Log(errorMessage);
-                    return false;
-                }
-                LogTaskStep(task, "05", invoiceSale ? "Faturali satis baslatma tamam" : "Satis baslatma tamam");
-
-                LogTaskStep(task, "06", "Urun gonderimi basliyor");
-                ulong amountToPayKurus;
-                string addItemsError;
-                var addItemsResult = SendSaleItems(details, totalAmountTl, out amountToPayKurus, out addItemsError);
-                Log("Urun gonderim sonucu: " + addItemsResult + ", CihazOdemeKurus=" + amountToPayKurus + ", CihazOdemeTL=" + ToTl(amountToPayKurus).ToString("N2"));
-                if (addItemsResult != Prinono.PrinonoExtError.PrinonoNoError)
-                {
-                    errorMessage = !string.IsNullOrWhiteSpace(addItemsError) ? addItemsError : "Prinono urun gonderim hatasi: " + addItemsResult;
-                    Log(errorMessage);
-                    return false;
-                }
-                LogTaskStep(task, "06", "Urun gonderimi tamam. CihazKalanTL=" + ToTl(amountToPayKurus).ToString("N2"));
-
-                if (task.Nakit.HasValue)
-                {
-                    var paymentType = task.Nakit.Value ? Prinono.PaymentType.PrinonoCashPaymentType : Prinono.PaymentType.PrinonoCreditCardPaymentType;
-                    var paymentAmountKurus = amountToPayKurus > 0 ? amountToPayKurus : ToKurus(totalAmountTl);
-                    var paymentResult = Prinono.PrinonoExt.AddPayment(paymentType, paymentAmountKurus);
-                    Log("Odeme gonderim sonucu: " + paymentResult + ", Tip=" + paymentType + ", TutarKurus=" + paymentAmountKurus + ", BelgeTL=" + totalAmountTl.ToString("N2"));
-                    if (paymentResult != Prinono.PrinonoExtError.PrinonoNoError)
+                    LogTaskStep(task, "02", "Satis hazirlik kontrolu basliyor");
+                    var readyResult = EnsureReadyForSale();
+                    Log("Satis hazirlik sonucu: " + readyResult);
+                    if (readyResult != Prinono.PrinonoExtError.PrinonoNoError)
                     {
-                        errorMessage = "Prinono odeme hatasi: " + paymentResult;
+                        if (!(task.SadeceIptal ?? false))
+                        {
+                            errorMessage = "Prinono cihaz durumu satisa uygun degil: " + readyResult;
+                            Log(errorMessage);
+                            return false;
+                        }
+                    }
+                    LogTaskStep(task, "02", "Satis hazirlik kontrolu tamam");
+
+                    if (task.SadeceIptal ?? false)
+                    {
+                        return CancelActiveSale(out errorMessage);
+                    }
+
+                    LogTaskStep(task, "03", "Aktif satis temizleme basliyor");
+                    var preSaleCleanupResult = EnsureNoActiveSaleBeforeNewTask();
+                    if (preSaleCleanupResult == Prinono.PrinonoExtError.PrinonoInvalidOperationError)
+                    {
+                        Log("Aktif satis temizleme sonucu PrinonoInvalidOperationError. Aktif satis yok kabul edilerek devam ediliyor.");
+                        preSaleCleanupResult = Prinono.PrinonoExtError.PrinonoNoError;
+                    }
+                    if (preSaleCleanupResult == Prinono.PrinonoExtError.PrinonoConnectionError)
+                    {
+                        Log("Aktif satis temizleme sonucu PrinonoConnectionError. Temizleme adimi atlanip satis akisina devam ediliyor.");
+                        preSaleCleanupResult = Prinono.PrinonoExtError.PrinonoNoError;
+                    }
+                    if (preSaleCleanupResult != Prinono.PrinonoExtError.PrinonoNoError)
+                    {
+                        errorMessage = "Aktif satis temizleme hatasi: " + preSaleCleanupResult;
                         Log(errorMessage);
                         return false;
                     }
-                    LogTaskStep(task, "07", "Odeme gonderildi. Tip=" + paymentType + ", TutarTL=" + ToTl(paymentAmountKurus).ToString("N2"));
-                }
-                else
-                {
-                    Log("Odeme tipi bos. Cihaz uzerinden manuel odeme secimi beklenecek. TutarKurus=" + amountToPayKurus + ", BelgeTL=" + totalAmountTl.ToString("N2"));
-                    LogTaskStep(task, "07", "Manuel odeme secimi bekleniyor");
-                }
+                    LogTaskStep(task, "03", "Aktif satis temizleme tamam");
 
-                LogTaskStep(task, "08", "Odeme sonucu bekleniyor");
-                Prinono.PrinonoEcrSaleTotals paymentTotals;
-                List<CardPaymentDetail> cardPayments;
-                if (!WaitPaymentCompletion(PaymentTimeoutSeconds, task.Id, task.BelgeId ?? 0, task, out paymentTotals, out cardPayments))
-                {
-                    if (IsCancelRequested(task.Id, task.BelgeId ?? 0))
-                        errorMessage = "Prinono odeme islemi iptal edildi.";
+                    LogTaskStep(task, "04", "Belge yukleme basliyor");
+                    if (!LoadReceiptData(task, out totalAmountTl, out details, out errorMessage))
+                    {
+                        Log("Fis/veri yukleme basarisiz: " + errorMessage);
+                        return false;
+                    }
+                    LogTaskStep(task, "04", "Belge yukleme tamam. ToplamTL=" + totalAmountTl.ToString("N2"));
+
+                    if (totalAmountTl <= 0)
+                    {
+                        errorMessage = "Belge tutari sifir veya gecersiz.";
+                        Log(errorMessage);
+                        return false;
+                    }
+
+                    Log("Belge tutari: " + totalAmountTl.ToString("N2") + ", Kalem sayisi: " + (details == null ? 0 : details.Count));
+
+                    if (IsRetailReturnTask(task))
+                        return ProcessReturnedItemsSlip(task, details, totalAmountTl, out errorMessage);
+
+                    bool invoiceSale = task.Efatura ?? false;
+                    if (invoiceSale && !ValidateInvoiceTask(task, out errorMessage))
+                    {
+                        Log(errorMessage);
+                        return false;
+                    }
+
+                    LogTaskStep(task, "05", invoiceSale ? "Faturali satis baslatma basliyor" : "Satis baslatma basliyor");
+                    var saleStartResult = EnsureSaleStarted(invoiceSale);
+                    Log("Satis baslatma sonucu: " + saleStartResult);
+                    if (saleStartResult != Prinono.PrinonoExtError.PrinonoNoError)
+                    {
+                        errorMessage = "Prinono satis baslatma hatasi: " + saleStartResult;
+                        Log(errorMessage);
+                        return false;
+                    }
+                    LogTaskStep(task, "05", invoiceSale ? "Faturali satis baslatma tamam" : "Satis baslatma tamam");
+
+                    LogTaskStep(task, "06", "Urun gonderimi basliyor");
+                    ulong amountToPayKurus;
+                    string addItemsError;
+                    var addItemsResult = SendSaleItems(details, totalAmountTl, out amountToPayKurus, out addItemsError);
+                    Log("Urun gonderim sonucu: " + addItemsResult + ", CihazOdemeKurus=" + amountToPayKurus + ", CihazOdemeTL=" + ToTl(amountToPayKurus).ToString("N2"));
+                    if (addItemsResult != Prinono.PrinonoExtError.PrinonoNoError)
+                    {
+                        errorMessage = !string.IsNullOrWhiteSpace(addItemsError) ? addItemsError : "Prinono urun gonderim hatasi: " + addItemsResult;
+                        Log(errorMessage);
+                        return false;
+                    }
+                    LogTaskStep(task, "06", "Urun gonderimi tamam. CihazKalanTL=" + ToTl(amountToPayKurus).ToString("N2"));
+
+                    if (task.Nakit.HasValue)
+                    {
+                        var paymentType = task.Nakit.Value ? Prinono.PaymentType.PrinonoCashPaymentType : Prinono.PaymentType.PrinonoCreditCardPaymentType;
+                        var paymentAmountKurus = amountToPayKurus > 0 ? amountToPayKurus : ToKurus(totalAmountTl);
+                        var paymentResult = Prinono.PrinonoExt.AddPayment(paymentType, paymentAmountKurus);
+                        Log("Odeme gonderim sonucu: " + paymentResult + ", Tip=" + paymentType + ", TutarKurus=" + paymentAmountKurus + ", BelgeTL=" + totalAmountTl.ToString("N2"));
+                        if (paymentResult != Prinono.PrinonoExtError.PrinonoNoError)
+                        {
+                            errorMessage = "Prinono odeme hatasi: " + paymentResult;
+                            Log(errorMessage);
+                            return false;
+                        }
+                        LogTaskStep(task, "07", "Odeme gonderildi. Tip=" + paymentType + ", TutarTL=" + ToTl(paymentAmountKurus).ToString("N2"));
+                    }
                     else
-                        errorMessage = "Prinono odeme tamamlanmadi/zaman asimi.";
-                    Log(errorMessage);
-                    return false;
-                }
-                LogTaskStep(task, "08", "Odeme sonucu alindi");
+                    {
+                        Log("Odeme tipi bos. Cihaz uzerinden manuel odeme secimi beklenecek. TutarKurus=" + amountToPayKurus + ", BelgeTL=" + totalAmountTl.ToString("N2"));
+                        LogTaskStep(task, "07", "Manuel odeme secimi bekleniyor");
+                    }
 
-                decimal paidAmountTl;
-                if (!UpdateReceiptPaymentsFromDevice(task, paymentTotals, cardPayments, totalAmountTl, out paidAmountTl, out errorMessage))
+                    LogTaskStep(task, "08", "Odeme sonucu bekleniyor");
+                    Prinono.PrinonoEcrSaleTotals paymentTotals;
+                    List<CardPaymentDetail> cardPayments;
+                    if (!WaitPaymentCompletion(PaymentTimeoutSeconds, task.Id, task.BelgeId ?? 0, task, out paymentTotals, out cardPayments))
+                    {
+                        if (IsCancelRequested(task.Id, task.BelgeId ?? 0))
+                            errorMessage = "Prinono odeme islemi iptal edildi.";
+                        else
+                            errorMessage = "Prinono odeme tamamlanmadi/zaman asimi.";
+                        Log(errorMessage);
+                        return false;
+                    }
+                    LogTaskStep(task, "08", "Odeme sonucu alindi");
+
+                    decimal paidAmountTl;
+                    if (!UpdateReceiptPaymentsFromDevice(task, paymentTotals, cardPayments, totalAmountTl, out paidAmountTl, out errorMessage))
+                    {
+                        Log(errorMessage);
+                        return false;
+                    }
+
+                    task.BasariliTutar = paidAmountTl;
+
+                    Log("Odeme gorevi basarili. GorevId=" + task.Id);
+                    LogTaskStep(task, "99", "Gorev tamamlandi. ToplamSureMs=" + (int)(DateTime.Now - totalStart).TotalMilliseconds);
+                    return true;
+                }
+                catch (Exception ex)
                 {
-                    Log(errorMessage);
+                    errorMessage = "Prinono GMP3 islem hatasi: " + ex.Message;
+                    Log(errorMessage + Environment.NewLine + ex);
                     return false;
                 }
-
-                task.BasariliTutar = paidAmountTl;
-
-                Log("Odeme gorevi basarili. GorevId=" + task.Id);
-                LogTaskStep(task, "99", "Gorev tamamlandi. ToplamSureMs=" + (int)(DateTime.Now - totalStart).TotalMilliseconds);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                errorMessage = "Prinono GMP3 islem hatasi: " + ex.Message;
-                Log(errorMessage + Environment.NewLine + ex);
-                return false;
-            }
-            finally
-            {
-                try { Prinono.PrinonoExt.Close(); }
-                catch { }
-                Log("Odeme gorevi bitti. GorevId=" + task.Id);
-            }
+                finally
+                {
+                    try { Prinono.PrinonoExt.Close(); }
+                    catch { }
+                    Log("Odeme gorevi bitti. GorevId=" + task.Id);
+                }
             }
         }
 
@@ -944,64 +944,64 @@ namespace Quantum_Fast_Sell_Odeme.OdemeServisi.PrinonoGmp3
         {
             lock (PrinonoSdkSync)
             {
-            errorMessage = string.Empty;
-            Log(operationName + " basladi.");
+                errorMessage = string.Empty;
+                Log(operationName + " basladi.");
 
-            if (!ValidateSdkFiles(out errorMessage))
-            {
-                Log("SDK dosya kontrolu basarisiz: " + errorMessage);
-                return false;
-            }
-
-            if (aktifpos == null)
-            {
-                errorMessage = "Aktif POS bulunamadi.";
-                Log(errorMessage);
-                return false;
-            }
-
-            string deviceSerial = ResolvePrinonoCsn(aktifpos);
-            if (string.IsNullOrWhiteSpace(deviceSerial) || deviceSerial.Trim().Length != 12)
-            {
-                errorMessage = "Prinono cihaz seri/CSN 12 karakter olmali. Mevcut: " + (deviceSerial ?? string.Empty);
-                Log(errorMessage);
-                return false;
-            }
-
-            try
-            {
-                var initializeResult = InitializeDevice(deviceSerial, ResolveListenIp(aktifpos), ResolveListenPort(aktifpos));
-                Log(operationName + " initialize sonucu: " + initializeResult);
-                if (initializeResult != Prinono.PrinonoExtError.PrinonoNoError)
+                if (!ValidateSdkFiles(out errorMessage))
                 {
-                    errorMessage = operationName + " initialize hatasi: " + initializeResult;
+                    Log("SDK dosya kontrolu basarisiz: " + errorMessage);
                     return false;
                 }
 
-                var result = operation == null ? Prinono.PrinonoExtError.PrinonoInvalidParameterError : operation();
-                Log(operationName + " sonucu: " + result);
-                if (result != Prinono.PrinonoExtError.PrinonoNoError)
+                if (aktifpos == null)
                 {
-                    errorMessage = operationName + " hatasi: " + result;
+                    errorMessage = "Aktif POS bulunamadi.";
+                    Log(errorMessage);
                     return false;
                 }
 
-                errorMessage = operationName + " basarili.";
-                return true;
-            }
-            catch (Exception ex)
-            {
-                errorMessage = operationName + " istisna: " + ex.Message;
-                Log(errorMessage + Environment.NewLine + ex);
-                return false;
-            }
-            finally
-            {
-                try { Prinono.PrinonoExt.Close(); }
-                catch { }
+                string deviceSerial = ResolvePrinonoCsn(aktifpos);
+                if (string.IsNullOrWhiteSpace(deviceSerial) || deviceSerial.Trim().Length != 12)
+                {
+                    errorMessage = "Prinono cihaz seri/CSN 12 karakter olmali. Mevcut: " + (deviceSerial ?? string.Empty);
+                    Log(errorMessage);
+                    return false;
+                }
 
-                Log(operationName + " bitti.");
-            }
+                try
+                {
+                    var initializeResult = InitializeDevice(deviceSerial, ResolveListenIp(aktifpos), ResolveListenPort(aktifpos));
+                    Log(operationName + " initialize sonucu: " + initializeResult);
+                    if (initializeResult != Prinono.PrinonoExtError.PrinonoNoError)
+                    {
+                        errorMessage = operationName + " initialize hatasi: " + initializeResult;
+                        return false;
+                    }
+
+                    var result = operation == null ? Prinono.PrinonoExtError.PrinonoInvalidParameterError : operation();
+                    Log(operationName + " sonucu: " + result);
+                    if (result != Prinono.PrinonoExtError.PrinonoNoError)
+                    {
+                        errorMessage = operationName + " hatasi: " + result;
+                        return false;
+                    }
+
+                    errorMessage = operationName + " basarili.";
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    errorMessage = operationName + " istisna: " + ex.Message;
+                    Log(errorMessage + Environment.NewLine + ex);
+                    return false;
+                }
+                finally
+                {
+                    try { Prinono.PrinonoExt.Close(); }
+                    catch { }
+
+                    Log(operationName + " bitti.");
+                }
             }
         }
 
