@@ -14,7 +14,7 @@ using static QuantumFastSell.Tests.BranoRenTests;
 
 namespace QuantumFastSell.Tests
 {
-    // BranoRen.exe (001): what the payment device does to an OPEN order (through the API stand-in's control call)
+    // BranoRen.exe: what the payment device does to an OPEN order (through the API stand-in's control call)
     // comes back into the ERP database: status polling and the auto-close of paid adisyonlar.
     public class BranoRenStatusTests
     {
@@ -165,7 +165,7 @@ namespace QuantumFastSell.Tests
             {
                 Assert.True(TestEnvironment.WaitUntil(() => BranoRenTests.StateStatus(adisyonId) == "OPEN", 20000), run.Trace);
                 Device(TestEnvironment.ApiBaseUrl, csn, adisyonId, "pay", ",\"cashAmount\":154");
-                Assert.True(TestEnvironment.WaitUntil(() => BranoRenTests.StateStatus(adisyonId) == "CLOSED", 20000), run.Trace);
+                Assert.True(TestEnvironment.WaitUntil(() => BranoRenTests.StateStatus(adisyonId) == "CLOSED" && BranoRenTests.HasEvent(adisyonId, "CLOSED"), 20000), run.Trace);
             }
             finally
             {
