@@ -1,4 +1,4 @@
--- Quantum Fast Sell ERP (QuantumErp) and system (QuantumSistem) database tables read or written by 001, 002 and 003.
+-- Quantum Fast Sell ERP (QuantumErp) and system (QuantumSistem) database tables read or written by BranoRen, Quantum Fast Sell Prinono and Quantum Fast Sell Odeme.
 USE [QuantumErp];
 
 CREATE TABLE YazarKasaPoslar (

@@ -6,7 +6,7 @@ using static QuantumFastSell.Tests.BranoRenTests;
 
 namespace QuantumFastSell.Tests
 {
-    // BranoRen.exe (001) against the stand-ins: adisyonlar closed at the centre, reconciliation, masa groups, manual commands.
+    // BranoRen.exe against the stand-ins: adisyonlar closed at the centre, reconciliation, masa groups, manual commands.
     public class BranoRenCentreTests
     {
         // An open adisyon with one line per price (without VAT, VAT 10 %), named "Urun <price>".

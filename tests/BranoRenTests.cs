@@ -15,7 +15,7 @@ using Xunit;
 
 namespace QuantumFastSell.Tests
 {
-    // BranoRen.exe (001) run as the host app starts it, against the SQL Server and Prinono API stand-ins.
+    // BranoRen.exe run as the host app starts it, against the SQL Server and Prinono API stand-ins.
     public class BranoRenTests
     {
         private static readonly string BuildDir = Path.Combine(TestEnvironment.RepoRoot, "BranoRen", "bin", "Debug", "net48");

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QuantumFastSell.Tests
 {
-    // The companion's (002) M530 server, pressed through the form's own buttons.
+    // The companion's M530 server, pressed through the form's own buttons.
     public partial class CompanionTests
     {
         [Fact]

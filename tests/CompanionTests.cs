@@ -13,7 +13,7 @@ using Xunit;
 
 namespace QuantumFastSell.Tests
 {
-    // The companion (002) as Program starts it: settings and M530 port, "Eslesme Sync" and "Siparis Ozeti" against
+    // The companion as Program starts it: settings and M530 port, "Eslesme Sync" and "Siparis Ozeti" against
     // the SQL Server and Prinono API stand-ins.
     public partial class CompanionTests
     {

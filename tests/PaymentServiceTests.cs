@@ -10,7 +10,7 @@ using Xunit;
 
 namespace QuantumFastSell.Tests
 {
-    // The payment service (003) through its form, created as Program.Main creates it, against the SQL Server and
+    // The payment service through its form, created as Program.Main creates it, against the SQL Server and
     // Prinono GMP3 device stand-ins. Each test runs in an AppDomain whose config is the program's own exe.config.
     public class PaymentServiceTests
     {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace QuantumFastSell.Tests
 {
-    // The updater (004) run through its own Program.Main, as the host app starts it.
+    // The updater run through its own Program.Main, as the host app starts it.
     public class UpdaterTests
     {
         private static readonly string LockFile = Path.Combine(Path.GetTempPath(), "QuantumFastSell.update.lock");

@@ -1,5 +1,5 @@
-// Stands in for the Prinono cloud API (login, POS device maps, orders, status counts) that 001 (BranoRen) and
-// 002 (Quantum Fast Sell Prinono) call at PrinonoWebhookApiBaseUrl. State is kept in memory. POST /api/test/device
+// Stands in for the Prinono cloud API (login, POS device maps, orders, status counts) that BranoRen and
+// Quantum Fast Sell Prinono call at PrinonoWebhookApiBaseUrl. State is kept in memory. POST /api/test/device
 // does what the payment device does to an order (lock, pay, cancel, error).
 // Start: dotnet PrinonoApi.dll --port=5080 --username=prinono --password=prinono123 (listens on 127.0.0.1 only).
 using System.Text.Json.Nodes;
@@ -15,7 +15,7 @@ var deviceMaps = new Dictionary<string, JsonArray>(StringComparer.OrdinalIgnoreC
 var orders = new List<JsonObject>();
 var state = new object();
 
-// Every call but login and the status counts (002 asks for them without a token) needs a token from login.
+// Every call but login and the status counts (the companion asks for them without a token) needs a token from login.
 app.Use(async (context, next) =>
 {
     string path = context.Request.Path.Value ?? string.Empty;
