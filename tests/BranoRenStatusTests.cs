@@ -251,7 +251,7 @@ namespace QuantumFastSell.Tests
             Assert.Equal(0, Count("RestaurantYazdirmalari WHERE YazdirilacakBelgeId=@A", "@A", adisyonId));
 
             // Stations asking for the next e-Adisyon number at the same time each get a number of their own.
-            MethodInfo nextNumber = Assembly.LoadFrom(Path.Combine(TestEnvironment.RepoRoot, "BranoRen", "bin", "Debug", "net48", "BranoRen.exe"))
+            MethodInfo nextNumber = Assembly.LoadFrom(Path.Combine(BranoRenTests.BuildDir, "BranoRen.exe"))
                 .GetType("BranoRen.Program").GetMethod("GetNextNumber", BindingFlags.NonPublic | BindingFlags.Static);
             var numbers = new ConcurrentBag<string>();
             Parallel.For(0, 4, station =>

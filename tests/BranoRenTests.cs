@@ -18,7 +18,7 @@ namespace QuantumFastSell.Tests
     // BranoRen.exe run as the host app starts it, against the SQL Server and Prinono API stand-ins.
     public class BranoRenTests
     {
-        private static readonly string BuildDir = Path.Combine(TestEnvironment.RepoRoot, "BranoRen", "bin", "Debug", "net48");
+        internal static readonly string BuildDir = Path.Combine(TestEnvironment.RepoRoot, "BranoRen", "bin", "Debug", "net48");
 
         internal sealed class BranoRenRun
         {
